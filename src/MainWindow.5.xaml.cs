@@ -1,4 +1,3 @@
-using EmojiTyping.Core.Config;
 using EmojiTyping.Core.Services;
 using EmojiTyping.Models;
 using Microsoft.Win32;

@@ -1,7 +1,4 @@
-using EmojiTyping.Controls;
-using EmojiTyping.Core.EmojiResources;
 using EmojiTyping.Models;
-using EmojiTyping.Services;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

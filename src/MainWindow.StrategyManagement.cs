@@ -6,7 +6,6 @@ using EmojiTyping.Models;
 using EmojiTyping.Core.Effects;
 using System.Linq;
 using System;
-using EmojiTyping.Resources;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

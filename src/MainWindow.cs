@@ -1,6 +1,4 @@
 using Emoji.Wpf;
-using EmojiTyping.Helpers;
-using EmojiTyping.Properties;
 using Microsoft.Win32;
 using System;
 using System.Collections.Concurrent;

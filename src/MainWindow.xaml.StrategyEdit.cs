@@ -8,10 +8,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using EmojiTyping.Core.Services;
 using EmojiTyping.Core.Effects;
-using EmojiTyping.Core.Interfaces;
 using EmojiTyping.Models;
 using EmojiTyping.UI.Controls;
-using EmojiTyping.UI.Helpers;
 using EmojiTyping.UI.Windows;
 
 namespace EmojiTyping

@@ -20,14 +20,6 @@ namespace EmojiTyping.Models
         PlatformEmoji
     }
 
-    public enum EmojiItemType
-    {
-
-        Text,
-
-        Image
-    }
-
     public enum EmojiPlatformType
     {
 

@@ -26,7 +26,7 @@ public class EmojiRenderStyle : INotifyPropertyChanged
     private bool _isBold = false;
     private string _fontColor = "#FF000000";
     private double _fontOpacity = 1.0;
-    private FontColorMode _colorMode = FontColorMode.Single;
+    private FontColorMode _colorMode = FontColorMode.Solid;
     private MultiColorType _multiType = MultiColorType.RandomRainbow;
     private string? _customColorSchemeId = null;
     /// <summary>

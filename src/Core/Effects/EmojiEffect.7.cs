@@ -8,7 +8,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using EmojiTyping.Core.Services;
 using EmojiTyping.Core.Helpers;
-using EmojiTyping.Wpf;
 
 namespace EmojiTyping.Core.Effects
 {

@@ -28,9 +28,9 @@ namespace EmojiTyping.Core.Effects
         public double Duration { get; set; }
 
         [Obsolete("Use ImageSizeMin/ImageSizeMax instead")]
-        public ImageSizeDisplayMode ImageDisplayMode { get; set; } = ImageSizeDisplayMode.Original;
+        public ImageSizeDisplayMode ImageDisplayMode { get; set; } = ImageSizeDisplayMode.ActualSize;
 
-        public EmojiRenderStyle RenderStyle { get; set; } = EmojiRenderStyle.Text;
+        public EmojiRenderStyle RenderStyle { get; set; } = EmojiRenderStyle.CreateDefault();
 
         // Returns a random emoji from the default collection
         public static string GetRandomEmoji()

@@ -441,11 +441,10 @@ namespace EmojiTyping.Core.Services
                     // measured".
                     var emojiItem = EmojiItem.CreateImage(
                         imagePath: file,
-                        name: name,
+                        imageName: name,
                         imageFormat: format,
-                        niceImageDisplay: false,
-                        imageWidth: 0,
-                        imageHeight: 0
+                        width: 0,
+                        height: 0
                     );
 
                     images.Add(emojiItem);
@@ -617,11 +616,10 @@ namespace EmojiTyping.Core.Services
 
                 var emojiItem = EmojiItem.CreateImage(
                     imagePath: destPath,
-                    name: name,
+                    imageName: name,
                     imageFormat: format,
-                    niceImageDisplay: false,
-                    imageWidth: 0,
-                    imageHeight: 0
+                    width: 0,
+                    height: 0
                 );
 
                 // 添加到缓存

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows.Threading;
-using EmojiTyping.Services.EmotionMapping;
 
 namespace EmojiTyping.Core.Services
 {

@@ -261,8 +261,7 @@ public class StrategyService
                 EmojiItem.CreateImage(
                     Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImageLibrary", "money", "￥.png"),
                     "￥",
-                    "png",
-                    isGif: false),
+                    "png"),
             },
             PlatformEmojis = new List<string>(),
             PlatformFolderName = "Windows",
