@@ -688,7 +688,7 @@ namespace EmojiTyping
         {
             try
             {
-                var window = new UI.Windows.ImageLibraryManagerWindow
+                var window = new UI.Windows.ImagePickerWindow
                 {
                     Owner = this
                 };

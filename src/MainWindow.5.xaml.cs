@@ -742,5 +742,43 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// 生成一行表情预览（在后台线程运行，只读取冻结的画刷）
+    /// Windows 平台整行作为文本显示；其他平台的表情换成该平台的图片。空行保留为空行，使行号与文本对齐。
+    /// </summary>
+    private PlatformEmojiLinePreview? ProcessEmojiLine(string line, bool isWindowsPlatform, EmojiRenderStyle? style, Color fontColor, Brush fontBrush)
+    {
+        try
+        {
+            var preview = new PlatformEmojiLinePreview
+            {
+                LineFontBrush = fontBrush,
+                LineFontColor = fontColor,
+                LineStyle = style
+            };
+
+            var items = isWindowsPlatform || string.IsNullOrEmpty(line)
+                ? new List<EmojiItem> { EmojiItem.CreateText(line) }
+                : ParsePlatformEmojiToItems(line, _currentPlatformFolder);
+
+            foreach (var item in items)
+            {
+                bool hasImage = item.Type == EmojiItemType.Image;
+                preview.Items.Add(new PlatformEmojiPreviewItem
+                {
+                    HasImage = hasImage,
+                    ImagePath = hasImage ? item.ImagePath : null,
+                    Text = item.Text,
+                    ShowText = !hasImage
+                });
+            }
+            return preview;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
     #endregion
 }

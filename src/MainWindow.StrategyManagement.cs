@@ -402,6 +402,7 @@ namespace EmojiTyping
 
                 // Emotion detection runs before queuing, so pinyin tracking sees every key that
                 // passed the filters, in hook order.
+                _lastCaretPosition = caretPosition;
                 ProcessEmotionDetection(e);
 
                 var eventData = new KeyEventData
@@ -1012,6 +1013,20 @@ namespace EmojiTyping
 
                 var emotionEmoji = EmojiTyping.Core.Services.EmotionEmojiSystem.GetEmoji(emotionType, 0);
                 var emotionSet = EmojiTyping.Core.Services.EmotionEmojiSystem.GetEmojiSet(emotionType);
+
+                // 情感表情交给覆盖层，显示在最后一次按键的光标位置，与按键表情的传递方式相同
+                if (!_isRunning || _lastCaretPosition.X < 0 || _lastCaretPosition.Y < 0)
+                    return;
+
+                var effect = EmojiEffectPool.Instance.Rent();
+                effect.Type = _currentStrategy?.EffectType ?? EffectType.Pop;
+                effect.FontSizeMin = _currentStrategy?.FontSizeMin ?? 16;
+                effect.FontSizeMax = _currentStrategy?.FontSizeMax ?? 32;
+                var styleService = EmojiTyping.Core.Services.EmojiRenderStyleService.Instance;
+                effect.RenderStyle = (_currentStrategy != null ? styleService.GetStyleById(_currentStrategy.RenderStyleId) : null)
+                                     ?? styleService.CurrentStyle ?? effect.RenderStyle;
+                effect.Emoji = emotionEmoji;
+                _overlayWindow.ShowEmojiEffect(_lastCaretPosition, effect);
             }
             catch (Exception)
             {
