@@ -1,4 +1,8 @@
+using System.Runtime.CompilerServices;
 using System.Windows;
+using EmojiTyping.Core.Licensing;
+
+[assembly: InternalsVisibleTo("EmojiTyping.Tests")]
 
 namespace EmojiTyping
 {
@@ -7,5 +11,25 @@ namespace EmojiTyping
     /// </summary>
     public partial class App : Application
     {
+        /// <summary>
+        /// 授权服务，启动时创建
+        /// </summary>
+        public LicensingService? LicensingService { get; private set; }
+
+        /// <summary>
+        /// 激活服务，启动时创建
+        /// </summary>
+        public ActivationService? ActivationService { get; private set; }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            LicensingService = new LicensingService();
+            ActivationService = new ActivationService();
+
+            // 在后台请服务器确认已保存的激活码或云端许可证
+            _ = LicensingService.IsActivatedAsync();
+
+            base.OnStartup(e);
+        }
     }
 }

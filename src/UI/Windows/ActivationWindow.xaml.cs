@@ -410,7 +410,7 @@ public partial class ActivationWindow : Window
         }
     }
 
-    private void ActivateButton_Click(object sender, RoutedEventArgs e)
+    private async void ActivateButton_Click(object sender, RoutedEventArgs e)
     {
         var code = ActivationCodeBox.Text.Trim();
         
@@ -421,7 +421,9 @@ public partial class ActivationWindow : Window
         }
 
         _licensingService.SaveLicense(code);
-        OnActivationCompleted(true, "激活成功！感谢支持。");
+        // 只有服务器确认后才算激活成功
+        var isActivated = await _licensingService.IsActivatedAsync();
+        OnActivationCompleted(isActivated, isActivated ? "激活成功！感谢支持。" : "激活失败，请检查激活码或网络后重试");
     }
 
     private void ShowCancelButton()
