@@ -240,16 +240,33 @@ namespace EmojiTyping.Core.Services
         /// <summary>
         /// 下载文件
         /// </summary>
-        public async Task<byte[]?> DownloadFileAsync(string url)
+        public async Task<byte[]?> DownloadFileAsync(string url, IProgress<DownloadProgressInfo>? progress = null)
         {
             try
             {
-                var response = await _httpClient.GetAsync(url);
+                // 只等响应头，正文分块读取以便报告进度
+                using var response = await _httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
                 if (response.IsSuccessStatusCode)
                 {
                     // The whole file is buffered in memory. Null means either a failure or a
-                    // non-success status.
-                    return await response.Content.ReadAsByteArrayAsync();
+                    // non-success status. TotalBytes and Percent stay 0 when the server sends no
+                    // Content-Length.
+                    var total = response.Content.Headers.ContentLength ?? 0;
+                    using var stream = await response.Content.ReadAsStreamAsync();
+                    using var memory = new System.IO.MemoryStream();
+                    var buffer = new byte[81920];
+                    int read;
+                    while ((read = await stream.ReadAsync(buffer)) > 0)
+                    {
+                        memory.Write(buffer, 0, read);
+                        progress?.Report(new DownloadProgressInfo
+                        {
+                            DownloadedBytes = memory.Length,
+                            TotalBytes = total,
+                            Percent = total > 0 ? memory.Length * 100.0 / total : 0
+                        });
+                    }
+                    return memory.ToArray();
                 }
             }
             catch (Exception)
