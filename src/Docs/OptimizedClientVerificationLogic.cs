@@ -72,7 +72,7 @@ namespace EmojiTyping.Docs
                     clientVersion = GetCurrentVersion()
                 };
 
-                var response = await PostWithTimeout("https://license-server.example/api/trial/activate", requestData);
+                var response = await PostWithTimeout(ApiService.BackendUrl("https://license-server.example/api/trial/activate"), requestData);
 
                 // A null or empty body covers a failed POST, a timeout and a non-success status,
                 // and all of these read as not activated.
@@ -125,7 +125,7 @@ namespace EmojiTyping.Docs
                     clientVersion = GetCurrentVersion()
                 };
 
-                var response = await PostWithTimeout("https://license-server.example/api/payment/create-order", requestData);
+                var response = await PostWithTimeout(ApiService.BackendUrl("https://license-server.example/api/payment/create-order"), requestData);
 
                 if (string.IsNullOrEmpty(response))
                 {
@@ -195,7 +195,7 @@ namespace EmojiTyping.Docs
                     clientVersion = GetCurrentVersion()
                 };
 
-                var response = await PostWithTimeout("https://license-server.example/api/payment/query-status", requestData);
+                var response = await PostWithTimeout(ApiService.BackendUrl("https://license-server.example/api/payment/query-status"), requestData);
 
                 if (string.IsNullOrEmpty(response))
                 {

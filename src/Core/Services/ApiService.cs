@@ -55,8 +55,18 @@ namespace EmojiTyping.Core.Services
             };
             _userAgent = $"EmojiTyping/{GetCurrentVersion()}";
             _httpClient.DefaultRequestHeaders.Add("User-Agent", _userAgent);
-            _cloudApiUrl = cloudApiUrl;
+            _cloudApiUrl = BackendUrl(cloudApiUrl);
         }
+
+        /// <summary>
+        /// The setting EMOJITYPING_BACKEND (environment variable), such as http://127.0.0.1:5080 for the
+        /// stand-in in stubs/BackendServer, replaces the scheme and host of a backend address. Unset, the
+        /// address stands. It is read at each call, so it can be set at any time before a request.
+        /// </summary>
+        public static string BackendUrl(string url) =>
+            Environment.GetEnvironmentVariable("EMOJITYPING_BACKEND") is { Length: > 0 } backend
+                ? backend.TrimEnd('/') + new Uri(url).PathAndQuery
+                : url;
 
         /// <summary>
         /// 检查云端试用期起始时间

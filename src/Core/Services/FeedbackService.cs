@@ -191,7 +191,7 @@ namespace EmojiTyping.Core.Services
                     submitTime = record.SubmitTime.ToString("O")
                 };
 
-                var url = "https://app-backend.example/api/trial/feedback/submit";
+                var url = ApiService.BackendUrl("https://app-backend.example/api/trial/feedback/submit");
 
                 var response = await _apiService.PostAsync(url, requestData);
 

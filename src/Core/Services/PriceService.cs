@@ -27,7 +27,7 @@ namespace EmojiTyping.Core.Services
                 // GetAsync takes the full URL here, not a path relative to the base address given
                 // in the constructor.
                 string response = await _apiService.GetAsync(
-                    "https://pricing.example/api/trial/prices/current");
+                    ApiService.BackendUrl("https://pricing.example/api/trial/prices/current"));
 
                 if (!string.IsNullOrEmpty(response))
                 {
