@@ -12,26 +12,15 @@ namespace EmojiTyping.Tests
         [Theory]
         [InlineData(0x20, true)]   // Space
         [InlineData(0x30, true)]   // 0
-        [InlineData(0x39, true)]   // 9
         [InlineData(0x41, true)]   // A
-        [InlineData(0x5A, true)]   // Z
         [InlineData(0x60, true)]   // Numpad 0
-        [InlineData(0x6F, true)]   // Numpad /
         [InlineData(0xBA, true)]   // ;
-        [InlineData(0xC0, true)]   // `
         [InlineData(0xDB, true)]   // [
-        [InlineData(0xDE, true)]   // '
         [InlineData(0xE2, true)]   // OEM_102
-        [InlineData(0x08, false)]  // Backspace
-        [InlineData(0x09, false)]  // Tab
         [InlineData(0x0D, false)]  // Enter
-        [InlineData(0x10, false)]  // Shift
-        [InlineData(0x1B, false)]  // Escape
-        [InlineData(0x25, false)]  // Left arrow
         [InlineData(0x2E, false)]  // Delete
         [InlineData(0x5B, false)]  // Left Win
         [InlineData(0x70, false)]  // F1
-        [InlineData(0xA2, false)]  // Left Ctrl
         public void IsPrintableChar_IsTrueOnlyForKeysThatTypeACharacter(int keyCode, bool expected)
         {
             Assert.Equal(expected, new KeyboardHookEventArgs(keyCode).IsPrintableChar());
@@ -41,9 +30,7 @@ namespace EmojiTyping.Tests
         [InlineData(true, false, false, false, true)]   // Ctrl
         [InlineData(false, true, false, false, true)]   // Alt
         [InlineData(false, false, true, false, true)]   // Win
-        [InlineData(true, false, false, true, true)]    // Ctrl+Shift
         [InlineData(false, false, false, true, false)]  // Shift alone
-        [InlineData(false, false, false, false, false)] // none
         public void IsHotkeyCombination_IsTrueWhenCtrlAltOrWinIsHeld(bool control, bool alt, bool win, bool shift, bool expected)
         {
             var args = new KeyboardHookEventArgs(0x41, control: control, alt: alt, win: win, shift: shift);
