@@ -16,7 +16,8 @@ var refused = new { success = false, message = "Refused by the stand-in" };
 var paid = new ConcurrentDictionary<string, string>();
 var feedback = new ConcurrentQueue<Feedback>();
 
-app.MapGet("/api/trial/check", () => Results.Json(new { trialStartTime = (string?)null }));
+// No trial start; CloudTrialResponse reads this name as written.
+app.MapGet("/api/trial/check", () => Results.Text("""{"TrialStartTime":null}""", "application/json"));
 app.MapPost("/api/trial/sync", () => Results.Json(refused, statusCode: 403));
 app.MapPost("/api/trial/license/sync", () => Results.Json(refused, statusCode: 403));
 app.MapGet("/api/trial/license/restore", () => Results.Json(new { success = true, data = new { found = false } }));

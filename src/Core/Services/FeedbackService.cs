@@ -278,13 +278,20 @@ namespace EmojiTyping.Core.Services
         {
             try
             {
-                var app = App.Current as App;
-                if (app?.LicensingService != null)
-                    return app.LicensingService.IsActivated();
+                return AppIsActivated();
             }
             catch { }
             // Defaults to not activated when the app or the licensing service is unavailable.
             return false;
+
+            // A method of its own, so that where WPF can't load (as in the tests) the catch above gets it.
+            static bool AppIsActivated()
+            {
+                var app = App.Current as App;
+                if (app?.LicensingService != null)
+                    return app.LicensingService.IsActivated();
+                return false;
+            }
         }
     }
 }

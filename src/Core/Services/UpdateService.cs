@@ -24,7 +24,7 @@ namespace EmojiTyping.Core.Services
         public UpdateService(ApiService apiService, string url = ApiConstants.UpdateCheckUrl, string backupUrl = ApiConstants.UpdateCheckUrlBackup)
         {
             _apiService = apiService;
-            _urls = new[] { url, backupUrl };
+            _urls = new[] { ApiService.BackendUrl(url), ApiService.BackendUrl(backupUrl) };
         }
 
         private static string GetAssemblyVersion()
