@@ -7,10 +7,12 @@ using Xunit;
 
 namespace EmojiTyping.Tests;
 
-// The licence and trial servers (*.example) don't resolve here, so every server call fails at once
-// and counts as a refusal.
+// The setting points the licence and trial servers at a loopback port where nothing listens, so
+// every server call fails at once and counts as a refusal.
 public class LicensingTests : IDisposable
 {
+    public LicensingTests() => Environment.SetEnvironmentVariable(BackendFixture.Setting, BackendFixture.AddressOfNothing());
+
     private readonly string _dataFolder = Path.Combine(Path.GetTempPath(), "EmojiTypingTests", Guid.NewGuid().ToString("N"));
 
     private string LicenseFile => Path.Combine(_dataFolder, "license.json");
@@ -23,6 +25,7 @@ public class LicensingTests : IDisposable
 
     public void Dispose()
     {
+        Environment.SetEnvironmentVariable(BackendFixture.Setting, null);
         try { Directory.Delete(_dataFolder, true); } catch (IOException) { }
     }
 
