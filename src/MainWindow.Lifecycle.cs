@@ -76,8 +76,6 @@ namespace EmojiTyping
             Loaded += MainWindow_Loaded;
             Closing += MainWindow_Closing;
             Closed += MainWindow_Closed;
-            // 注销或关机时程序是真的在关闭，不再询问
-            Application.Current.SessionEnding += (s, e) => _isReallyClosing = true;
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)

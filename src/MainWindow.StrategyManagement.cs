@@ -400,9 +400,10 @@ namespace EmojiTyping
                 if (caretPosition.X < 0 || caretPosition.Y < 0)
                     return;
 
+                _lastCaretPosition = caretPosition;
+
                 // Emotion detection runs before queuing, so pinyin tracking sees every key that
                 // passed the filters, in hook order.
-                _lastCaretPosition = caretPosition;
                 ProcessEmotionDetection(e);
 
                 var eventData = new KeyEventData
