@@ -94,6 +94,10 @@ namespace EmojiTyping
 
         #endregion
 
+        /// <summary>
+        /// Snapshot of one key press taken inside the hook callback, so the queued effect uses
+        /// the caret position from the moment the key was pressed.
+        /// </summary>
         private struct KeyEventData
         {
             public int KeyCode;

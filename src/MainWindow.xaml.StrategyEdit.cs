@@ -357,7 +357,7 @@ namespace EmojiTyping
                     EmojiRenderStyleComboBox.SelectedItem = EmojiRenderStyleService.Instance.CurrentStyle;
                 }
                 // The flag is cleared here too, so controls changed after this pass and before the
-                // Render-priority pass will already count as user edits.
+                // Background-priority pass will already count as user edits.
                 _isLoadingStrategy = false;
 
                 totalStopwatch.Stop();
@@ -375,7 +375,7 @@ namespace EmojiTyping
                 {
                     ApplyRenderStyleToPreview(editStrategyRenderStyle);
                 }
-            }), System.Windows.Threading.DispatcherPriority.Render); // 较低优先级，在布局加载之后再执行昂贵的预览
+            }), System.Windows.Threading.DispatcherPriority.Background); // 较低优先级，在布局加载之后再执行昂贵的预览
         }
 
         private void SaveStrategyButton_Click(object sender, RoutedEventArgs e)

@@ -498,7 +498,7 @@ public class StrategyService
                 // A file that deserializes to null falls back to the defaults. Any read or parse
                 // error is handled by the catch below, which uses the defaults without writing
                 // them. The file on disk is then left as it was until the next save replaces it.
-                _config = JsonSerializer.Deserialize<StrategyConfig>(json) ?? CreateDefaultConfig();
+                _config = JsonSerializer.Deserialize<StrategyConfig>(json, new JsonSerializerOptions { IncludeFields = true }) ?? CreateDefaultConfig();
                 // 兼容旧版：为缺少新内置策略的用户补充
                 AddMissingBuiltInStrategies();
             }
@@ -552,6 +552,7 @@ public class StrategyService
             var json = JsonSerializer.Serialize(_config, new JsonSerializerOptions
             {
                 WriteIndented = true,
+                IncludeFields = true,
                 Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
             });
             // Any write failure is swallowed, so changes stay in memory only and the next load

@@ -1549,6 +1549,7 @@ namespace EmojiTyping.UI.Windows
             if (_isNewStyle)
             {
                 EmojiRenderStyleService.Instance.AddStyle(_editingStyle);
+                _isNewStyle = false;
             }
             else
             {
@@ -1570,8 +1571,6 @@ namespace EmojiTyping.UI.Windows
             SelectStyleInList(_editingStyle);
             
             ResultStyle = _editingStyle;
-            // A new style stays flagged _isNewStyle. If it is saved again, AddStyle is called with
-            // the same Id.
             _isModified = false;
             UpdateSaveButtonState();
             UpdatePreview();
