@@ -1020,7 +1020,9 @@ namespace EmojiTyping
                     return;
 
                 var effect = EmojiEffectPool.Instance.Rent();
-                effect.Type = _currentStrategy?.EffectType ?? EffectType.Pop;
+                // 跳动不显示传入的表情，木鱼会把它记成功德键，这两类下情感表情改用弹跳播放
+                var effectType = _currentStrategy?.EffectType ?? EffectType.Pop;
+                effect.Type = effectType is EffectType.BouncingHop or EffectType.MeritWoodenFish ? EffectType.Pop : effectType;
                 effect.FontSizeMin = _currentStrategy?.FontSizeMin ?? 16;
                 effect.FontSizeMax = _currentStrategy?.FontSizeMax ?? 32;
                 var styleService = EmojiTyping.Core.Services.EmojiRenderStyleService.Instance;

@@ -224,6 +224,9 @@ namespace EmojiTyping.Core.Effects
             // 只更新屏幕尺寸，不等待 Dispatcher 调度
             UpdateScreenDimensions();
             
+            // 先按当前 DPI 更新像素/米，边界与之后 AddEmoji 用同一比例
+            UpdateDpiScaling();
+            
             // 创建物理世界边界（墙壁和地面）
             CreateBoundaries();
             

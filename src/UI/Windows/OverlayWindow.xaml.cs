@@ -64,6 +64,7 @@ namespace EmojiTyping.UI.Windows
         protected override void OnClosed(EventArgs e)
         {
             EmojiEffect.FireworkBurst -= OnFireworkBurst;
+            PhysicsPileManager.Instance.UnwatchScreenChanges();
             base.OnClosed(e);
         }
 
@@ -76,10 +77,14 @@ namespace EmojiTyping.UI.Windows
         /// </summary>
         public void ShowEmojiEffect(Point caretPosition, EmojiEffect effect)
         {
-            // 策略编辑器保存的效果参数只属于该策略的效果类型，没有时用该类型的默认参数
+            // 策略编辑器保存的效果参数只属于该策略的效果类型，没有时用该类型的默认参数；
+            // 类型只在情感表情于跳动、木鱼策略下改用弹跳时不同，这时用弹跳的默认参数
             var strategy = _strategyService.GetActiveStrategy();
             effect.Params = (strategy.EffectType == effect.Type ? strategy.EffectParams : null) ?? EffectParams.GetDefault(effect.Type);
             effect.Duration = effect.Params.Duration;
+
+            // 多颜色样式每个特效取一个新颜色，各类特效和管理器读到的都是这一个
+            effect.RenderStyle.UpdatePreviewColor();
 
             var dpi = VisualTreeHelper.GetDpi(this);
             effect.Position = new Point(caretPosition.X / dpi.DpiScaleX, caretPosition.Y / dpi.DpiScaleY);
@@ -91,6 +96,7 @@ namespace EmojiTyping.UI.Windows
                     if (!_isPhysicsInitialized)
                     {
                         PhysicsPileManager.Instance.Initialize(EffectCanvas);
+                        PhysicsPileManager.Instance.WatchScreenChanges();
                         _isPhysicsInitialized = true;
                     }
                     PhysicsPileManager.Instance.AddEmoji(CreateElement(effect), caretPosition);
