@@ -393,6 +393,8 @@ namespace EmojiTyping
                 // handlers check for null and try this method again on their next click.
                 _feedbackService = new FeedbackService();
                 UpdateFeedbackRateLimitStatus();
+                // 重新发送之前未发送成功的反馈
+                _ = _feedbackService.RetryPendingFeedbacksAsync();
             }
             catch
             {

@@ -78,8 +78,16 @@ namespace EmojiTyping
             Closed += MainWindow_Closed;
         }
 
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            // 先等服务器确认激活，再显示激活状态并做试用检查
+            var licensingService = ((App)Application.Current).LicensingService;
+            if (licensingService != null)
+            {
+                await licensingService.IsActivatedAsync();
+                LoadDeviceFingerprint();
+            }
+
             // 试用检查：过期则锁定开关，否则自动开始
             if (!ApplyTrialExpiredState())
             {

@@ -72,7 +72,8 @@ namespace EmojiTyping.Docs
                     clientVersion = GetCurrentVersion()
                 };
 
-                var response = await PostWithTimeout(ApiService.BackendUrl("https://license-server.example/api/trial/activate"), requestData);
+                // The licence server keeps its built-in address whatever EMOJITYPING_BACKEND says.
+                var response = await PostWithTimeout("https://license-server.example/api/trial/activate", requestData);
 
                 // A null or empty body covers a failed POST, a timeout and a non-success status,
                 // and all of these read as not activated.

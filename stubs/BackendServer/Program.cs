@@ -1,27 +1,36 @@
 // Stand-in for EmojiTyping's backend (service.example, license-server.example, pricing.example and
 // app-backend.example), which can't be had here. It serves, on this machine only, the paths and fields
 // that src/ uses, under the paths those addresses have:
-// - trial and licence (/api/trial/check, /sync, /license/sync, /license/restore, /activate): always refuse;
+// - the trial start (/api/trial/check, /sync): kept in memory per device fingerprint, the earliest synced wins;
+//   the licence calls (/api/trial/activate, /license/sync, /license/restore) keep their built-in addresses,
+//   so no licence is ever confirmed here;
 // - billing (/api/payment/create-order, /api/payment/query-status): every order stays pending, unless a
 //   test has set it paid with POST /test/paid/{orderId};
 // - prices (/api/trial/prices/current): the "Prices" section of appsettings.json;
 // - feedback (/api/trial/feedback/submit): kept in memory, listed by GET /test/feedback;
-// - the version file (/version.json, and its backup /api/version.json): version.json in this folder.
+// - the version file (/version.json, and its backup /api/version.json): version.json in this folder, with a
+//   downloadUrl on this stand-in, where a small text file stands in for the release (/download/...).
 // Start: dotnet run --project stubs/BackendServer -- --urls http://127.0.0.1:5080
 using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
 var app = builder.Build();
-var refused = new { success = false, message = "Refused by the stand-in" };
+var trialStarts = new ConcurrentDictionary<string, DateTimeOffset>();
 var paid = new ConcurrentDictionary<string, string>();
 var feedback = new ConcurrentQueue<Feedback>();
 
-// No trial start; CloudTrialResponse reads this name as written.
-app.MapGet("/api/trial/check", () => Results.Text("""{"TrialStartTime":null}""", "application/json"));
-app.MapPost("/api/trial/sync", () => Results.Json(refused, statusCode: 403));
-app.MapPost("/api/trial/license/sync", () => Results.Json(refused, statusCode: 403));
-app.MapGet("/api/trial/license/restore", () => Results.Json(new { success = true, data = new { found = false } }));
-app.MapPost("/api/trial/activate", () => Results.Json(refused));
+// CloudTrialResponse reads the name as written, so no camel case here.
+app.MapGet("/api/trial/check", (string deviceFingerprint) => Results.Json(new
+{
+    TrialStartTime = trialStarts.TryGetValue(deviceFingerprint, out var start) ? start.UtcDateTime.ToString("O") : null
+}, new JsonSerializerOptions()));
+app.MapPost("/api/trial/sync", (TrialSync sync) =>
+{
+    trialStarts.AddOrUpdate(sync.DeviceFingerprint, sync.TrialStartTime, (_, stored) => stored < sync.TrialStartTime ? stored : sync.TrialStartTime);
+    return Results.Json(new { success = true });
+});
 
 app.MapPost("/api/payment/create-order", (OrderRequest order) =>
 {
@@ -45,11 +54,20 @@ app.MapPost("/api/trial/feedback/submit", (Feedback item) =>
 app.MapGet("/test/feedback", () => feedback);
 
 var versionFile = Path.Combine(AppContext.BaseDirectory, "version.json");
-app.MapGet("/version.json", () => Results.File(versionFile, "application/json"));
-app.MapGet("/api/version.json", () => Results.File(versionFile, "application/json"));
+IResult VersionFile(HttpRequest request)
+{
+    var version = JsonNode.Parse(File.ReadAllText(versionFile))!;
+    version["downloadUrl"] = $"{request.Scheme}://{request.Host}/download/EmojiTyping_{version["version"]}_stand-in.txt";
+    return Results.Text(version.ToJsonString(), "application/json");
+}
+app.MapGet("/version.json", VersionFile);
+app.MapGet("/api/version.json", VersionFile);
+app.MapGet("/download/{fileName}", (string fileName) =>
+    Results.Bytes(System.Text.Encoding.UTF8.GetBytes($"{fileName}: a stand-in release from stubs/BackendServer, not an installer.\n"), "text/plain"));
 
 app.Run();
 
+record TrialSync(string DeviceFingerprint, DateTimeOffset TrialStartTime);
 record OrderRequest(string ProductType, decimal Price, string? DeviceFingerprint);
 record StatusRequest(string OrderId);
 record Prices(decimal OriginalPrice, decimal CurrentPrice, string Currency, int DiscountPercentage, bool IsOnSale, string SaleEndDate, string Description);

@@ -61,9 +61,11 @@ public class BackendTests : IClassFixture<BackendFixture>
     }
 
     [Fact]
-    public async Task PaymentOrder_IsCreatedThroughPaymentService_AndStaysPending()
+    public async Task PaymentOrder_IsCreatedThroughPaymentService_AndStaysPending_AndAPaidOneIsNotReportedActivated()
     {
-        var service = new PaymentService();
+        var folder = Path.Combine(Path.GetTempPath(), "EmojiTypingTests", Guid.NewGuid().ToString("N"));
+        var licensing = new LicensingService(folder);
+        var service = new PaymentService(licensing);
         var completed = new ConcurrentQueue<(bool success, string message)>();
         service.PaymentCompleted += (success, message) => completed.Enqueue((success, message));
         bool Paid() => completed.Any(c => c.success && c.message.StartsWith("支付成功"));
@@ -80,29 +82,42 @@ public class BackendTests : IClassFixture<BackendFixture>
             (await _backend.Client.PostAsync($"/test/paid/{order.OrderId}", null)).EnsureSuccessStatusCode();
             for (var waited = 0; waited < 100 && !Paid(); waited++) await Task.Delay(100);
             Assert.True(Paid());
+
+            // The licence server does not confirm the order's code, so the window is not told "已自动激活".
+            Assert.DoesNotContain(completed, c => c.message.Contains("已自动激活"));
+            Assert.Contains(completed, c => c.message.Contains("STAND-IN-" + order.OrderId));
+            Assert.False(licensing.IsActivated());
         }
         finally
         {
             service.CancelPayment();
+            Directory.Delete(folder, true);
         }
     }
 
     [Fact]
-    public async Task TrialCheckAndLicenceRestoreAreRefused_SoTheLocalTrialStandsUnactivated()
+    public async Task TrialStartSyncedOnce_IsAdoptedAfterLicenseJsonIsDeleted_AndTheCodeStaysUnactivated()
     {
         var folder = Path.Combine(Path.GetTempPath(), "EmojiTypingTests", Guid.NewGuid().ToString("N"));
+        var licenseFile = Path.Combine(folder, "license.json");
+        var start = DateTime.UtcNow.AddMinutes(-10);
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "license.json"), JsonSerializer.Serialize(new { TrialStartTime = DateTime.UtcNow.AddMinutes(-10) }));
+        File.WriteAllText(licenseFile, JsonSerializer.Serialize(new { TrialStartTime = start }));
         try
         {
-            var service = new LicensingService(folder); // checks the trial with the stand-in in the background
+            var service = new LicensingService(folder); // syncs its start with the stand-in in the background
             service.SaveLicense("STAND-IN-CODE");
-
             Assert.False(await service.IsActivatedAsync());
-            await Task.Delay(500);
-            Assert.False(service.IsActivated());
-            Assert.InRange(service.GetUsedMinutes(), 10, 11);
-            Assert.False(service.IsTrialExpired());
+
+            var check = $"/api/trial/check?deviceFingerprint={HardwareFingerprintService.GetFingerprint()}";
+            for (var waited = 0; waited < 50 && !(await _backend.Client.GetStringAsync(check)).Contains(start.ToString("O")); waited++) await Task.Delay(100);
+            File.Delete(licenseFile);
+            var fresh = new LicensingService(folder); // starts anew, then takes the earlier start from the stand-in
+            for (var waited = 0; waited < 50 && fresh.GetUsedMinutes() < 10; waited++) await Task.Delay(100);
+
+            Assert.InRange(fresh.GetUsedMinutes(), 10, 11);
+            Assert.False(fresh.IsTrialExpired());
+            Assert.False(fresh.IsActivated());
         }
         finally
         {
@@ -111,12 +126,16 @@ public class BackendTests : IClassFixture<BackendFixture>
     }
 
     [Fact]
-    public async Task UpdateCheck_FindsTheNewerVersionInTheStandInsVersionFile()
+    public async Task UpdateCheck_FindsTheNewerVersionInTheStandInsVersionFile_AndItsReleaseDownloads()
     {
-        var result = await new UpdateService(new ApiService(ApiConstants.CloudApiUrl)).CheckForUpdateAsync();
+        var api = new ApiService(ApiConstants.CloudApiUrl);
+        var result = await new UpdateService(api).CheckForUpdateAsync();
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.True(result.HasUpdate);
         Assert.Equal("1.1.0", result.UpdateInfo.Version); // stubs/BackendServer/version.json
+        // The download that UpdateCheckWindow saves is served by the stand-in itself.
+        Assert.StartsWith(_backend.BaseUrl, result.UpdateInfo.DownloadUrl);
+        Assert.NotEmpty((await api.DownloadFileAsync(result.UpdateInfo.DownloadUrl))!);
     }
 }

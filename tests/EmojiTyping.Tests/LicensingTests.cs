@@ -7,8 +7,9 @@ using Xunit;
 
 namespace EmojiTyping.Tests;
 
-// The setting points the licence and trial servers at a loopback port where nothing listens, so
-// every server call fails at once and counts as a refusal.
+// The setting points the trial server at a loopback port where nothing listens; the licence server
+// keeps its built-in address, which can't be reached here. Every server call fails at once and counts
+// as a refusal.
 public class LicensingTests : IDisposable
 {
     public LicensingTests() => Environment.SetEnvironmentVariable(BackendFixture.Setting, BackendFixture.AddressOfNothing());
@@ -82,6 +83,25 @@ public class LicensingTests : IDisposable
         var reopened = new LicensingService(_dataFolder);
         Assert.False(await reopened.IsActivatedAsync());
         Assert.True(reopened.IsTrialExpired());
+    }
+
+    [Fact]
+    public async Task SettingNeverReachesTheLicenceConfirmation()
+    {
+        // A server of the test's own that confirms every code and restores a licence for this machine
+        var licence = JsonSerializer.Serialize(new { success = true, data = new { found = true, data = new
+        {
+            deviceFingerprint = HardwareFingerprintService.GetFingerprint(), activationCode = "ANY", activationDate = DateTime.UtcNow, isActive = true
+        } } });
+        using var server = new UpdateServiceTests.VersionServer(licence, path: null);
+        Environment.SetEnvironmentVariable(BackendFixture.Setting, server.Url.TrimEnd('/'));
+        StoreTrialStart(61);
+        var service = new LicensingService(_dataFolder);
+
+        service.SaveLicense("ANY-CODE");
+
+        Assert.False(await service.IsActivatedAsync());
+        Assert.True(service.IsTrialExpired());
     }
 
     [Fact]

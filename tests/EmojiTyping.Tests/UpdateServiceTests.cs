@@ -47,13 +47,13 @@ public class UpdateServiceTests
         Assert.False(result.HasUpdate);
     }
 
-    /// <summary>Serves body at /version.json on 127.0.0.1 and 404 elsewhere.</summary>
-    private sealed class VersionServer : IDisposable
+    /// <summary>Serves body at path (at every path when it is null) on 127.0.0.1 and 404 elsewhere.</summary>
+    internal sealed class VersionServer : IDisposable
     {
         private readonly HttpListener _listener = new();
         public string Url { get; }
 
-        public VersionServer(string body)
+        public VersionServer(string body, string? path = "/version.json")
         {
             Url = BackendFixture.AddressOfNothing() + "/";
             _listener.Prefixes.Add(Url);
@@ -63,7 +63,7 @@ public class UpdateServiceTests
                 while (_listener.IsListening)
                 {
                     var context = await _listener.GetContextAsync();
-                    var found = context.Request.Url!.AbsolutePath == "/version.json";
+                    var found = path == null || context.Request.Url!.AbsolutePath == path;
                     var bytes = Encoding.UTF8.GetBytes(found ? body : "");
                     context.Response.StatusCode = found ? 200 : 404;
                     await context.Response.OutputStream.WriteAsync(bytes);

@@ -20,6 +20,11 @@ namespace EmojiTyping.Core.Services
         /// </summary>
         private readonly HttpClient _httpClient;
         private readonly string _cloudApiUrl;
+        /// <summary>
+        /// The built-in address, kept by the licence calls (/license/sync, /license/restore) whatever
+        /// EMOJITYPING_BACKEND says.
+        /// </summary>
+        private readonly string _licenseApiUrl;
         private readonly string _userAgent;
         
         /// <summary>
@@ -56,12 +61,15 @@ namespace EmojiTyping.Core.Services
             _userAgent = $"EmojiTyping/{GetCurrentVersion()}";
             _httpClient.DefaultRequestHeaders.Add("User-Agent", _userAgent);
             _cloudApiUrl = BackendUrl(cloudApiUrl);
+            _licenseApiUrl = cloudApiUrl;
         }
 
         /// <summary>
         /// The setting EMOJITYPING_BACKEND (environment variable), such as http://127.0.0.1:5080 for the
         /// stand-in in stubs/BackendServer, replaces the scheme and host of a backend address. Unset, the
-        /// address stands. It is read at each call, so it can be set at any time before a request.
+        /// address stands. ApiService and UpdateService read it when they are created, the other callers
+        /// at each request. The licence confirmation (/api/trial/activate, /license/sync,
+        /// /license/restore) never goes through it.
         /// </summary>
         public static string BackendUrl(string url) =>
             Environment.GetEnvironmentVariable("EMOJITYPING_BACKEND") is { Length: > 0 } backend
@@ -150,7 +158,7 @@ namespace EmojiTyping.Core.Services
                 var json = JsonSerializer.Serialize(requestData);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
 
-                var url = $"{_cloudApiUrl}/license/sync";
+                var url = $"{_licenseApiUrl}/license/sync";
                 var response = await _httpClient.PostAsync(url, content);
 
                 // True only for a 2xx status. Any exception, including a timeout, gives false.
@@ -169,7 +177,7 @@ namespace EmojiTyping.Core.Services
         {
             try
             {
-                var url = $"{_cloudApiUrl}/license/restore?deviceFingerprint={fingerprint}";
+                var url = $"{_licenseApiUrl}/license/restore?deviceFingerprint={fingerprint}";
                 var response = await _httpClient.GetAsync(url);
 
                 if (response.IsSuccessStatusCode)

@@ -103,14 +103,19 @@ namespace EmojiTyping.Core.Services
                     
                     if (success && !string.IsNullOrEmpty(activationCode))
                     {
+                        // 只有服务器确认后才算激活成功
+                        var isActivated = false;
                         if (_licensingService != null)
                         {
                             _licensingService.SaveLicense(activationCode);
+                            isActivated = await _licensingService.IsActivatedAsync();
                         }
                         
                         PendingOrderService.ClearPendingOrder();
                         
-                        OnPaymentCompleted(true, $"支付成功！软件已自动激活。激活码: {activationCode}");
+                        OnPaymentCompleted(true, isActivated
+                            ? $"支付成功！软件已自动激活。激活码: {activationCode}"
+                            : $"支付成功，但激活未获服务器确认，请稍后用激活码重试。激活码: {activationCode}");
                         return;
                     }
 
