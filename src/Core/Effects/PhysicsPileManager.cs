@@ -941,6 +941,7 @@ namespace EmojiTyping.Core.Effects
             _targetCanvas?.Dispatcher.InvokeAsync(() =>
             {
                 UpdateScreenDimensions();
+                UpdateDpiScaling();
                 CreateBoundaries();
             });
         }
