@@ -335,6 +335,8 @@ namespace EmojiTyping.Core.Effects
 
             // 创建元素
             CreateElements();
+            // 元素创建失败（如图片加载失败）时保持 Idle，下次触发重新开场
+            if (_mainElement == null) return;
 
             // 切换到出现阶段，播放出现动画
             _currentPhase = BouncingHopPhase.Appearing;

@@ -36,6 +36,9 @@ public partial class EmojiEffect
         if (screenHeight <= 0) screenHeight = 1080;
         double screenWidth = SystemParameters.VirtualScreenWidth;
         if (screenWidth <= 0) screenWidth = 1920;
+        // currentY、offsetX 是相对起点的位移，所以到屏幕底部和左边界的距离要从起点算起
+        double fallHeight = SystemParameters.VirtualScreenTop + screenHeight - Position.Y;
+        double minOffsetX = SystemParameters.VirtualScreenLeft - Position.X;
         
         // 记录原始位置
         double normalizedX = Position.X / screenWidth;
@@ -140,7 +143,7 @@ public partial class EmojiEffect
         // 模拟循环
         bool settled = false;
         double t = 0;
-        // The loop stops once the leaf passes the screen height or 20 simulated seconds have
+        // The loop stops once the leaf passes the screen bottom or 20 simulated seconds have
         // elapsed, whichever comes first.
         while (!settled && t < simulationDuration)
         {
@@ -203,6 +206,7 @@ public partial class EmojiEffect
             
             // 🚀 边界约束 - 确保在屏幕内
             currentNormalizedX = Math.Max(0, Math.Min(1, currentNormalizedX));
+            offsetX = Math.Max(minOffsetX, Math.Min(minOffsetX + screenWidth, offsetX));
             
             // 更新位置 - 垂直方向 (使用绝对像素)
             double finalVy = vy * currentSegment.gustFactor + windVelY;
@@ -211,7 +215,7 @@ public partial class EmojiEffect
             currentY += (Random.NextDouble() - 0.5) * 2; // 微扰动
             
             // 停止条件检查
-            if (currentY >= screenHeight)
+            if (currentY >= fallHeight)
             {
                 settled = true;
             }
@@ -276,17 +280,17 @@ public partial class EmojiEffect
                 // 结束时消失
                 opacity = 0;
             }
-            else if (currentY > screenHeight - 100)
+            else if (currentY > fallHeight - 100)
             {
                 // 边缘渐变消失
-                double edgeFactor = (currentY - (screenHeight - 100)) / 100.0;
+                double edgeFactor = (currentY - (fallHeight - 100)) / 100.0;
                 opacity *= (1 - edgeFactor);
             }
 
             timePoints.Add(t); 
             xTranslations.Add(offsetX);
-            // Y is capped at the screen height so the final frame does not overshoot the bottom.
-            yTranslations.Add(Math.Min(currentY, screenHeight));
+            // Y is capped at the fall height so the final frame does not overshoot the bottom.
+            yTranslations.Add(Math.Min(currentY, fallHeight));
             angles.Add(angle);
             // The swing values drive the rotation center rather than the translation, so the swing
             // shows up as a changing pivot for the rotation.

@@ -243,7 +243,7 @@ namespace EmojiTyping.Core.Effects
             var enterPinch = new DoubleAnimation { 
                 Duration = TimeSpan.FromSeconds(Duration * 0.2), 
                 BeginTime = TimeSpan.FromSeconds(Duration * 0.8), 
-                From = maxPinch * 0.5, 
+                From = maxPinch, 
                 To = 0, 
                 EasingFunction = new PowerEase { Power = 2, EasingMode = EasingMode.EaseIn } 
             };

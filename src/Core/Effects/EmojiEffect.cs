@@ -248,9 +248,10 @@ namespace EmojiTyping.Core.Effects
             for (int i = 0; i <= waves * 2; i++)
             {
                 // The loop runs to i == waves * 2 inclusive, so progress reaches exactly 1.0 and
-                // the final key frame lands at 100%.
+                // the final key frame lands at 100%. Key frames sit a quarter wave apart, so they
+                // alternate 0, +peak, 0, -peak.
                 double progress = i / (double)(waves * 2);
-                double sineValue = Math.Sin(i * Math.PI) * baseAmplitude * (1 - progress * 0.5);
+                double sineValue = Math.Sin(i * Math.PI / 2) * baseAmplitude * (1 - progress * 0.5);
                 horizontalMove.KeyFrames.Add(new LinearDoubleKeyFrame(sineValue, KeyTime.FromPercent(progress)));
             }
             Storyboard.SetTarget(horizontalMove, target);
@@ -264,7 +265,7 @@ namespace EmojiTyping.Core.Effects
             for (int i = 0; i <= waves * 2; i++)
             {
                 double progress = i / (double)(waves * 2);
-                double sineValue = Math.Sin(i * Math.PI) * rotationAmplitude * (1 - progress * 0.5);
+                double sineValue = Math.Sin(i * Math.PI / 2) * rotationAmplitude * (1 - progress * 0.5);
                 rotation.KeyFrames.Add(new LinearDoubleKeyFrame(sineValue, KeyTime.FromPercent(progress)));
             }
             Storyboard.SetTarget(rotation, target);

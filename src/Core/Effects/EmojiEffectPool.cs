@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Threading;
 
 namespace EmojiTyping.Core.Effects
 {
@@ -61,7 +62,7 @@ namespace EmojiTyping.Core.Effects
             // created effect rather than null.
             try
             {
-                _rentCount++;
+                Interlocked.Increment(ref _rentCount);
                 
                 // 尝试从池中获取可用对象
                 if (_pool.TryTake(out var effect))
@@ -93,7 +94,7 @@ namespace EmojiTyping.Core.Effects
                 // A null effect is ignored and is not counted as a return.
                 if (effect == null) return;
                 
-                _returnCount++;
+                int returnCount = Interlocked.Increment(ref _returnCount);
                 
                 // 检查池的大小，避免无限增长
                 if (_pool.Count < MAX_POOL_SIZE)
@@ -104,7 +105,7 @@ namespace EmojiTyping.Core.Effects
                 }
                 
                 // 定期统计
-                if (_returnCount % CLEANUP_THRESHOLD == 0)
+                if (returnCount % CLEANUP_THRESHOLD == 0)
                 {
                     LogPoolStatistics();
                 }
@@ -161,7 +162,7 @@ namespace EmojiTyping.Core.Effects
         /// </summary>
         private EmojiEffect CreateNewEffect()
         {
-            _createdCount++;
+            Interlocked.Increment(ref _createdCount);
             return new EmojiEffect();
         }
         

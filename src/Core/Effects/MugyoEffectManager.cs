@@ -685,9 +685,10 @@ namespace EmojiTyping.Core.Effects
 
             // 计算随机击打点（基准位置 + 随机偏移）
             double randomStrikeX = malletX + 72 + malletCenterOffsetX;
-            // The row height is subtracted a second time here. For the example above this gives
-            // 360.909 − 99 − 10 − 60 = 191.909, and left = X + 72 before jitter.
-            double randomStrikeY = malletY - 99 + malletCenterOffsetY - 10 - totalCountHeight;
+            // malletY already allows for all count rows, so only one row height is taken here,
+            // which keeps the one-row position. For the example above this gives
+            // 360.909 − 99 − 10 − 20 = 231.909, and left = X + 72 before jitter.
+            double randomStrikeY = malletY - 99 + malletCenterOffsetY - 10 - countRowHeight;
 
             Canvas.SetLeft(mallet, randomStrikeX);
             Canvas.SetTop(mallet, randomStrikeY);
@@ -850,8 +851,8 @@ namespace EmojiTyping.Core.Effects
             var element = CreateEffectElement(effect);
             if (element == null) return;
             
-            // 非图片特效应用字体透明度
-            if (effect.EmojiItem?.Type != EmojiItemType.Image)
+            // 非图片特效应用字体透明度（背景框、复合面板里的文字已自带，不再叠加）
+            if (effect.EmojiItem?.Type != EmojiItemType.Image && element is TextBlock)
             {
                 element.Opacity = effect.RenderStyle?.FontOpacityValue ?? 1.0;
             }
@@ -1260,6 +1261,12 @@ namespace EmojiTyping.Core.Effects
                 return;
             }
 
+            // 获取当前缩放值（须在停止回弹动画前读取，Stop 会让缩放回到基值 0）
+            var currentScale = GetMugyoScaleTransform();
+            if (currentScale == null) return;
+            double fromScaleX = currentScale.ScaleX;
+            double fromScaleY = currentScale.ScaleY;
+
             if (_currentPhase == MugyoAnimationPhase.Rebounding)
             {
                 // 回弹中被击打，停止当前动画，从当前位置开始新的收缩
@@ -1268,16 +1275,12 @@ namespace EmojiTyping.Core.Effects
 
             _currentPhase = MugyoAnimationPhase.Shrinking;
 
-            // 获取当前缩放值
-            var currentScale = GetMugyoScaleTransform();
-            if (currentScale == null) return;
-
             // 播放收缩动画
             Storyboard storyboard = new Storyboard();
 
             var shrinkXAnimation = new DoubleAnimation
             {
-                From = currentScale.ScaleX,
+                From = fromScaleX,
                 To = 0.92,
                 Duration = TimeSpan.FromSeconds(0.08),
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
@@ -1288,7 +1291,7 @@ namespace EmojiTyping.Core.Effects
 
             var shrinkYAnimation = new DoubleAnimation
             {
-                From = currentScale.ScaleY,
+                From = fromScaleY,
                 To = 0.92,
                 Duration = TimeSpan.FromSeconds(0.08),
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }

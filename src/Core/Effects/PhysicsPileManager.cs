@@ -357,7 +357,7 @@ namespace EmojiTyping.Core.Effects
                 {
                     UpdateDpiScaling();
 
-                    // 考虑DPI缩放：将DIPs位置转换为物理像素位置
+                    // 考虑DPI缩放：将物理像素位置（光标位置）转换为DIPs位置
                     var scaledPosition = new Point(startPosition.X / _dpiScaleX, startPosition.Y / _dpiScaleY);
                     
                     // 添加到 Canvas（必须在主线程，不管 element 之前是否在 Canvas 里）
@@ -867,10 +867,13 @@ namespace EmojiTyping.Core.Effects
                     _targetCanvas.Children.Remove(emoji.Element);
                 }
                 
-                // 触发塌方（扰动附近的emoji）
+                // 触发塌方（扰动附近的emoji，施加冲量同样使用锁保护）
                 if (triggerCollapse)
                 {
-                    TriggerCollapseAt(position);
+                    lock (_physicsLock)
+                    {
+                        TriggerCollapseAt(position);
+                    }
                 }
             }
             catch (Exception)
@@ -942,7 +945,11 @@ namespace EmojiTyping.Core.Effects
             {
                 UpdateScreenDimensions();
                 UpdateDpiScaling();
-                CreateBoundaries();
+                // 定时器线程可能正在 Step 物理世界，增删边界体须持有 physicsLock
+                lock (_physicsLock)
+                {
+                    CreateBoundaries();
+                }
             });
         }
 

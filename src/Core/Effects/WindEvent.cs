@@ -29,9 +29,9 @@ namespace EmojiTyping.Core.Effects
         {
             double elapsedTime = globalTime - StartTime;
 
-            // Cheap early exit before reading screen metrics; the margins allow for propagation
-            // delay.
-            if (elapsedTime < -0.5 || elapsedTime > Duration + 1.5)
+            // Cheap early exit before reading screen metrics. Only a gust that has not started is
+            // cut here; the propagation delay has no fixed bound, so the end is checked below.
+            if (elapsedTime < -0.5)
                 return (0, 0, 0);
             
             double distance = Math.Abs(positionRatio - StartPositionRatio);

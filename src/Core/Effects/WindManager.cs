@@ -199,10 +199,11 @@ namespace EmojiTyping.Core.Effects
                     GenerateWindEventsUntil(endTime + 10);
                 }
                 
-                // The 2-second margin on each side keeps gusts whose delayed wave front or fade
-                // reaches into the window.
+                // Before the window the margin is the wave front's longest delay, one screen width
+                // at the gust's speed, so gusts whose delayed front still reaches into the window
+                // are kept; after it a 2-second margin is spare.
                 return _windEvents
-                    .Where(w => w.StartTime + w.Duration + 2 >= startTime && w.StartTime <= endTime + 2)
+                    .Where(w => w.StartTime + w.Duration + SystemParameters.PrimaryScreenWidth / w.PropagationSpeed >= startTime && w.StartTime <= endTime + 2)
                     .Select(w => w.Clone())
                     .ToList();
             }

@@ -52,7 +52,8 @@ namespace EmojiTyping.Core.Helpers
 
         /// <summary>
         /// Plays an animated WebP by decoding one frame per DispatcherTimer tick and replacing
-        /// Image.Source. It holds its codec open until disposed.
+        /// Image.Source. It holds its codec open until disposed or the Image is unloaded, and
+        /// reopens it when the Image is loaded again.
         /// </summary>
         private class WebPAnimationController : IDisposable
         {
@@ -84,6 +85,24 @@ namespace EmojiTyping.Core.Helpers
                 // DispatcherTimer ticks on the UI thread, so the handler may set _image.Source
                 // directly.
                 _timer.Tick += OnTimerTick;
+                // A running timer keeps the Image and its window referenced, so unloading stops it
+                // and closes the codec; loading again reopens the file and plays on.
+                _image.Loaded += OnImageLoaded;
+                _image.Unloaded += OnImageUnloaded;
+            }
+
+            private void OnImageLoaded(object sender, RoutedEventArgs e)
+            {
+                if (_disposed || _codec != null) return;
+                _codec = SKCodec.Create(_filePath);
+                Start();
+            }
+
+            private void OnImageUnloaded(object sender, RoutedEventArgs e)
+            {
+                _timer.Stop();
+                _codec?.Dispose();
+                _codec = null;
             }
 
             public void Start()
@@ -138,6 +157,8 @@ namespace EmojiTyping.Core.Helpers
             {
                 if (_disposed) return;
                 _disposed = true;
+                _image.Loaded -= OnImageLoaded;
+                _image.Unloaded -= OnImageUnloaded;
                 _timer?.Stop();
                 _codec?.Dispose();
                 _codec = null;
@@ -155,7 +176,7 @@ namespace EmojiTyping.Core.Helpers
                 
             try
             {
-                var ext = Path.GetExtension(path).ToLower();
+                var ext = Path.GetExtension(path).ToLowerInvariant();
                 BitmapSource? thumbnail = null;
                 
                 if (ext == ".svg")
@@ -176,15 +197,19 @@ namespace EmojiTyping.Core.Helpers
                     bitmap.CacheOption = BitmapCacheOption.OnLoad;
                     
                     double dpiScale = 1.0; 
-                    // Reads the DPI scale from the main window; with no window or no presentation
-                    // source yet, the scale stays at 1.
-                    var source = PresentationSource.FromVisual(Application.Current.MainWindow);
-                    if (source?.CompositionTarget != null)
+                    // Reads the DPI scale from the main window on the UI thread, since preloads also
+                    // run on worker threads; with no window or no presentation source yet, the
+                    // scale stays at 1.
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
-                        // TransformFromDevice maps device pixels to DIPs. At 150% a device unit is
-                        // 1/1.5 DIP, so the scale is 1.5 and targetSize is 192.
-                        dpiScale = 1.0 / source.CompositionTarget.TransformFromDevice.Transform(new Vector(1, 0)).Length;
-                    }
+                        var source = PresentationSource.FromVisual(Application.Current.MainWindow);
+                        if (source?.CompositionTarget != null)
+                        {
+                            // TransformFromDevice maps device pixels to DIPs. At 150% a device unit is
+                            // 1/1.5 DIP, so the scale is 1.5 and targetSize is 192.
+                            dpiScale = 1.0 / source.CompositionTarget.TransformFromDevice.Transform(new Vector(1, 0)).Length;
+                        }
+                    });
                     
                     int targetSize = (int)(128 * dpiScale);
                     // Setting only the width keeps the aspect ratio.
@@ -248,19 +273,20 @@ namespace EmojiTyping.Core.Helpers
         }
         
         /// <summary>
-        /// Decodes the first frame straight into a 128×128 target, which relies on the codec
-        /// scaling to that size.
+        /// Decodes the first frame straight into a target 128 pixels wide (or the file's own width
+        /// when narrower) that keeps the aspect ratio, which relies on the codec scaling down to
+        /// that size; a failed decode caches nothing.
         /// </summary>
         private static BitmapSource? LoadWebPThumbnail(string path)
         {
             using var codec = SKCodec.Create(path);
             if (codec == null) return null;
             
-            int targetSize = 128;
-            var imageInfo = new SKImageInfo(targetSize, targetSize);
+            int targetSize = Math.Min(128, codec.Info.Width);
+            var imageInfo = new SKImageInfo(targetSize, Math.Max(1, codec.Info.Height * targetSize / codec.Info.Width));
             using var skBitmap = new SKBitmap(imageInfo);
             
-            codec.GetPixels(imageInfo, skBitmap.GetPixels());
+            if (codec.GetPixels(imageInfo, skBitmap.GetPixels()) != SKCodecResult.Success) return null;
             
             using var image = SKImage.FromBitmap(skBitmap);
             using var data = image.Encode(SKEncodedImageFormat.Png, 80);
@@ -340,7 +366,7 @@ namespace EmojiTyping.Core.Helpers
 
                         // Picks the loader by lowercased extension; any extension not listed goes
                         // to the WPF decoder branch at the end.
-                        var ext = Path.GetExtension(path).ToLower();
+                        var ext = Path.GetExtension(path).ToLowerInvariant();
                         
                         if (ext == ".webp")
                         {
