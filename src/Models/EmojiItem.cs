@@ -84,7 +84,7 @@ namespace EmojiTyping.Models
         /// </summary>
         public EmojiItem Clone()
         {
-            // Children is not copied, so cloning a composite yields a non-composite item.
+            // Children are cloned too, so cloning a composite yields a composite item.
             return new EmojiItem
             {
                 Type = this.Type,
@@ -95,7 +95,8 @@ namespace EmojiTyping.Models
                 IsBuiltInImage = this.IsBuiltInImage,
                 ImageWidth = this.ImageWidth,
                 ImageHeight = this.ImageHeight,
-                SizeLevel = this.SizeLevel
+                SizeLevel = this.SizeLevel,
+                Children = this.Children?.ConvertAll(child => child.Clone())
             };
         }
 

@@ -94,9 +94,8 @@ public class EmojiRenderStyle : INotifyPropertyChanged
     {
         get => _fontColor;
         // FontColor feeds several computed members, so each dependent name is raised to refresh
-        // bindings. BackgroundBrush and BgShadowOpaqueColor also derive from it but are not raised
-        // here.
-        set { _fontColor = value; OnPropertyChanged(); OnPropertyChanged(nameof(FontBrush)); OnPropertyChanged(nameof(FontOpacityValue)); OnPropertyChanged(nameof(OpaqueFontBrush)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); }
+        // bindings.
+        set { _fontColor = value; OnPropertyChanged(); OnPropertyChanged(nameof(FontBrush)); OnPropertyChanged(nameof(FontOpacityValue)); OnPropertyChanged(nameof(OpaqueFontBrush)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); OnPropertyChanged(nameof(BackgroundBrush)); OnPropertyChanged(nameof(BgShadowOpaqueColor)); }
     }
 
     public double FontOpacity
@@ -110,19 +109,19 @@ public class EmojiRenderStyle : INotifyPropertyChanged
         get => _colorMode;
         // Switching mode changes which branch the brushes take, and IsMultiColor tells the UI to
         // show or hide the multi-colour options.
-        set { _colorMode = value; OnPropertyChanged(); OnPropertyChanged(nameof(FontBrush)); OnPropertyChanged(nameof(OpaqueFontBrush)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); OnPropertyChanged(nameof(IsMultiColor)); }
+        set { _colorMode = value; OnPropertyChanged(); OnPropertyChanged(nameof(FontBrush)); OnPropertyChanged(nameof(OpaqueFontBrush)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); OnPropertyChanged(nameof(BackgroundBrush)); OnPropertyChanged(nameof(BgShadowOpaqueColor)); OnPropertyChanged(nameof(IsMultiColor)); }
     }
 
     public MultiColorType MultiType
     {
         get => _multiType;
-        set { _multiType = value; OnPropertyChanged(); OnPropertyChanged(nameof(FontBrush)); OnPropertyChanged(nameof(OpaqueFontBrush)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); }
+        set { _multiType = value; _cachedPreviewColor = null; OnPropertyChanged(); OnPropertyChanged(nameof(FontBrush)); OnPropertyChanged(nameof(OpaqueFontBrush)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); OnPropertyChanged(nameof(BackgroundBrush)); OnPropertyChanged(nameof(BgShadowOpaqueColor)); }
     }
 
     public string? CustomColorSchemeId
     {
         get => _customColorSchemeId;
-        set { _customColorSchemeId = value; OnPropertyChanged(); OnPropertyChanged(nameof(FontBrush)); OnPropertyChanged(nameof(OpaqueFontBrush)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); }
+        set { _customColorSchemeId = value; _cachedPreviewColor = null; OnPropertyChanged(); OnPropertyChanged(nameof(FontBrush)); OnPropertyChanged(nameof(OpaqueFontBrush)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); OnPropertyChanged(nameof(BackgroundBrush)); OnPropertyChanged(nameof(BgShadowOpaqueColor)); }
     }
 
     /// <summary>
@@ -146,7 +145,7 @@ public class EmojiRenderStyle : INotifyPropertyChanged
     public string FontShadowColor
     {
         get => _fontShadowColor;
-        set { _fontShadowColor = value; OnPropertyChanged(); OnPropertyChanged(nameof(FontShadowColorValue)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); }
+        set { _fontShadowColor = value; OnPropertyChanged(); OnPropertyChanged(nameof(FontShadowColorValue)); OnPropertyChanged(nameof(FontShadowOpaqueColor)); OnPropertyChanged(nameof(FontShadowOpacityValue)); }
     }
 
     public double FontShadowBlurRadius
@@ -258,7 +257,7 @@ public class EmojiRenderStyle : INotifyPropertyChanged
     public string BgShadowColor
     {
         get => _bgShadowColor;
-        set { _bgShadowColor = value; OnPropertyChanged(); }
+        set { _bgShadowColor = value; OnPropertyChanged(); OnPropertyChanged(nameof(BgShadowColorValue)); OnPropertyChanged(nameof(BgShadowOpaqueColor)); OnPropertyChanged(nameof(BgShadowOpacityValue)); }
     }
 
     public double BgShadowBlurRadius
@@ -339,7 +338,7 @@ public class EmojiRenderStyle : INotifyPropertyChanged
     public string BackgroundColor
     {
         get => _backgroundColor;
-        set { _backgroundColor = value; OnPropertyChanged(); }
+        set { _backgroundColor = value; OnPropertyChanged(); OnPropertyChanged(nameof(BackgroundBrush)); }
     }
 
     public double CornerRadius
@@ -359,7 +358,7 @@ public class EmojiRenderStyle : INotifyPropertyChanged
     public string BorderColor
     {
         get => _borderColor;
-        set { _borderColor = value; OnPropertyChanged(); }
+        set { _borderColor = value; OnPropertyChanged(); OnPropertyChanged(nameof(BorderBrush)); }
     }
 
     public double BorderThickness

@@ -13,11 +13,12 @@ namespace EmojiTyping.Tests
         public void DisabledApplicationsAreFilteredWhateverTheirCase()
         {
             var service = new AppConfigService();
-            service.SaveConfig(new[]
+            // The filter is set before the write, which fails here and is thrown to the caller.
+            Record.Exception(() => service.SaveConfig(new[]
             {
                 new AppConfigItem { Name = "Word", ProcessName = "WINWORD", IsEnabled = false },
                 new AppConfigItem { Name = "记事本", ProcessName = "notepad", IsEnabled = true }
-            });
+            }));
 
             Assert.False(service.IsProcessEnabled("winword"));
             Assert.True(service.IsProcessEnabled("Notepad"));

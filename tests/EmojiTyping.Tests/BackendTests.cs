@@ -61,6 +61,19 @@ public class BackendTests : IClassFixture<BackendFixture>
     }
 
     [Fact]
+    public async Task Feedback_AHistoryFileCutShortIsKeptWhenTheNextFeedbackIsSaved()
+    {
+        AppFolder.ResetConfig();
+        Directory.CreateDirectory(AppFolder.Config);
+        File.WriteAllText(Path.Combine(AppFolder.Config, "feedback_history.json"), "{\"Records\":[{\"Content\":\"Earlier feedback\"");
+
+        await new FeedbackService().SubmitFeedbackAsync(FeedbackType.Bug, "Stand-in feedback " + Guid.NewGuid());
+
+        Assert.Contains(Directory.GetFiles(AppFolder.Config), f => File.ReadAllText(f).Contains("Earlier feedback"));
+        AppFolder.ResetConfig();
+    }
+
+    [Fact]
     public async Task PaymentOrder_IsCreatedThroughPaymentService_AndStaysPending_AndAPaidOneIsNotReportedActivated()
     {
         var folder = Path.Combine(Path.GetTempPath(), "EmojiTypingTests", Guid.NewGuid().ToString("N"));

@@ -53,6 +53,20 @@ namespace EmojiTyping.Tests
         }
 
         [Fact]
+        public void FuzzyMatchTakesTheLongestKeyInsideTheInput()
+        {
+            Mapper.EnableFuzzyMatch = true;
+            try
+            {
+                Assert.Equal(Emotion.Sad, Mapper.GetEmotionFromPinyin("shangxinle"));
+            }
+            finally
+            {
+                Mapper.EnableFuzzyMatch = false;
+            }
+        }
+
+        [Fact]
         public void DisabledDetectionFindsNothingAndKeepsEveryEmotionCooling()
         {
             Mapper.Enabled = false;

@@ -15,9 +15,11 @@ namespace EmojiTyping.Tests
         {
             var service = new StrategyService();
             var strategy = new EmojiStrategy { Name = "测试", PlatformEmojis = new() { "😀" } };
+            strategy.EmojiItems.Add(EmojiItem.CreateComposite(new() { EmojiItem.CreateText("✨"), EmojiItem.CreateText("😀") }));
             service.AddStrategy(strategy);
 
             var edited = strategy.CloneForEdit();
+            Assert.Equal(2, edited.EmojiItems.Single().Children?.Count);
             edited.Name = "改过";
             edited.Intensity = 250;
             service.UpdateStrategy(edited);

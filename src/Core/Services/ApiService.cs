@@ -302,27 +302,16 @@ namespace EmojiTyping.Core.Services
             try
             {
                 HttpResponseMessage response;
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
                 foreach (var (name, value) in headers)
                 {
-                    // Per-call headers are set on the shared DefaultRequestHeaders for the length
-                    // of the request. Calls on one instance that pass headers must therefore not
-                    // overlap.
-                    _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(name, value);
+                    // Per-call headers go on this request only, so overlapping calls on one
+                    // instance never see each other's headers, and a name such as User-Agent
+                    // replaces the default for this request without removing it.
+                    request.Headers.TryAddWithoutValidation(name, value);
                 }
 
-                try
-                {
-                    response = await _httpClient.GetAsync(url);
-                }
-                finally
-                {
-                    foreach (var (name, _) in headers)
-                    {
-                        // Remove drops every value under that name, including a default header of
-                        // the same name such as User-Agent.
-                        _httpClient.DefaultRequestHeaders.Remove(name);
-                    }
-                }
+                response = await _httpClient.SendAsync(request);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -344,24 +333,15 @@ namespace EmojiTyping.Core.Services
             try
             {
                 HttpResponseMessage response;
+                using var request = new HttpRequestMessage(HttpMethod.Post, url);
                 foreach (var (name, value) in headers)
                 {
-                    _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(name, value);
+                    request.Headers.TryAddWithoutValidation(name, value);
                 }
 
-                try
-                {
-                    // contentType sets only the header, and the body is always serialised as JSON.
-                    var content = new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, contentType);
-                    response = await _httpClient.PostAsync(url, content);
-                }
-                finally
-                {
-                    foreach (var (name, _) in headers)
-                    {
-                        _httpClient.DefaultRequestHeaders.Remove(name);
-                    }
-                }
+                // contentType sets only the header, and the body is always serialised as JSON.
+                request.Content = new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, contentType);
+                response = await _httpClient.SendAsync(request);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -383,23 +363,14 @@ namespace EmojiTyping.Core.Services
             try
             {
                 HttpResponseMessage response;
+                using var request = new HttpRequestMessage(HttpMethod.Put, url);
                 foreach (var (name, value) in headers)
                 {
-                    _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(name, value);
+                    request.Headers.TryAddWithoutValidation(name, value);
                 }
 
-                try
-                {
-                    var content = new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, contentType);
-                    response = await _httpClient.PutAsync(url, content);
-                }
-                finally
-                {
-                    foreach (var (name, _) in headers)
-                    {
-                        _httpClient.DefaultRequestHeaders.Remove(name);
-                    }
-                }
+                request.Content = new StringContent(JsonSerializer.Serialize(data), Encoding.UTF8, contentType);
+                response = await _httpClient.SendAsync(request);
 
                 if (response.IsSuccessStatusCode)
                 {
@@ -421,22 +392,13 @@ namespace EmojiTyping.Core.Services
             try
             {
                 HttpResponseMessage response;
+                using var request = new HttpRequestMessage(HttpMethod.Delete, url);
                 foreach (var (name, value) in headers)
                 {
-                    _httpClient.DefaultRequestHeaders.TryAddWithoutValidation(name, value);
+                    request.Headers.TryAddWithoutValidation(name, value);
                 }
 
-                try
-                {
-                    response = await _httpClient.DeleteAsync(url);
-                }
-                finally
-                {
-                    foreach (var (name, _) in headers)
-                    {
-                        _httpClient.DefaultRequestHeaders.Remove(name);
-                    }
-                }
+                response = await _httpClient.SendAsync(request);
 
                 // True only for a 2xx status. Exceptions give false.
                 return response.IsSuccessStatusCode;

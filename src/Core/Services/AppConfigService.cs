@@ -18,6 +18,7 @@ namespace EmojiTyping.Core.Services
         private readonly string _configPath;
         private AppConfigData _config; // 使用强类型配置
         private HashSet<string> _disabledProcessNames; // 独立禁用列表，避免配置反序列化的状态混乱
+        private bool _saveBlocked; // 配置文件读取失败且无法另存副本时为 true，本次运行不再写入，免得用默认值覆盖用户的配置
 
         public AppConfigService()
         {
@@ -266,17 +267,20 @@ namespace EmojiTyping.Core.Services
             // never listed stays enabled.
             _disabledProcessNames = new HashSet<string>(apps.Where(a => !a.IsEnabled).Select(a => a.ProcessName.ToLower()));
             
-            SaveConfigInternal();
+            SaveConfigInternal(rethrow: true);
         }
 
         /// <summary>
-        /// Every setter writes the whole file; write errors are swallowed, so a failed save leaves
-        /// memory and disk out of step without notice.
+        /// Every setter writes the whole file. Only SaveConfig(apps) rethrows a failed write, since
+        /// all its callers catch and report it; for the other setters, whose UI callers have no
+        /// catch, errors are swallowed, so a failed save leaves memory and disk out of step without
+        /// notice.
         /// </summary>
-        private void SaveConfigInternal()
+        private void SaveConfigInternal(bool rethrow = false)
         {
             try
             {
+                if (_saveBlocked) throw new IOException("appconfig.json 启动时读取失败，为免覆盖本次不再写入");
                 var options = new JsonSerializerOptions 
                 { 
                     WriteIndented = true
@@ -284,7 +288,7 @@ namespace EmojiTyping.Core.Services
                 var json = JsonSerializer.Serialize(_config, options);
                 File.WriteAllText(_configPath, json);
             }
-            catch (Exception)
+            catch (Exception) when (!rethrow)
             {
                 // 配置保存失败，静默忽略
             }
@@ -525,8 +529,10 @@ namespace EmojiTyping.Core.Services
             }
             catch (Exception)
             {
-                // 加载失败时重新初始化
+                // 加载失败时重新初始化；先把原文件另存为 .bak，另存也失败（如文件被占用）时本次不再写入
                 InitializeDefaultKeyConfig();
+                try { File.Copy(_configPath, _configPath + ".bak", true); }
+                catch { _saveBlocked = true; }
             }
         }
 

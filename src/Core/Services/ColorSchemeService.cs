@@ -17,6 +17,7 @@ namespace EmojiTyping.Core.Services
 
         private readonly string _configPath;
         private List<CustomColorScheme> _schemes = new List<CustomColorScheme>();
+        private bool _saveBlocked; // 配置读取失败且无法另存副本时为 true，本次不再写入，免得覆盖用户的方案
 
         public static ColorSchemeService Instance
         {
@@ -56,13 +57,16 @@ namespace EmojiTyping.Core.Services
             }
             catch
             {
-                // 配置损坏时从空列表开始，下次保存会覆盖
+                // 配置损坏时从空列表开始，原文件先另存为 .bak，免得下次保存把用户的方案覆盖掉
                 _schemes = new List<CustomColorScheme>();
+                try { File.Copy(_configPath, _configPath + ".bak", true); }
+                catch { _saveBlocked = true; }
             }
         }
 
         private void SaveConfig()
         {
+            if (_saveBlocked) return;
             try
             {
                 File.WriteAllText(_configPath, JsonSerializer.Serialize(_schemes, new JsonSerializerOptions { WriteIndented = true }));

@@ -31,8 +31,8 @@ namespace EmojiTyping.Core.Services
         /// </summary>
         private static EmojiPlatformMappingService? _instance;
         /// <summary>
-        /// Guards both caches for GetEmojiImagePath and GetEmojiImagePathByFolder; RefreshMappings
-        /// and GetAvailablePlatforms do not take it.
+        /// Guards both caches for GetEmojiImagePath, GetEmojiImagePathByFolder and RefreshMappings;
+        /// GetAvailablePlatforms does not take it.
         /// </summary>
         private readonly object _lock = new object();
 
@@ -420,10 +420,13 @@ namespace EmojiTyping.Core.Services
         /// </summary>
         public void RefreshMappings()
         {
-            // Only clears; folders are rescanned lazily on the next lookup. This runs outside
-            // _lock.
-            _platformMappings.Clear();
-            _platformMappingsByName.Clear();
+            // Only clears; folders are rescanned lazily on the next lookup. The lock keeps a
+            // lookup in progress from seeing its cache cleared under it.
+            lock (_lock)
+            {
+                _platformMappings.Clear();
+                _platformMappingsByName.Clear();
+            }
         }
 
         /// <summary>

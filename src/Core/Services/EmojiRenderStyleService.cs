@@ -40,6 +40,11 @@ namespace EmojiTyping.Core.Services
         private EmojiRenderStyleData _data;
         private ObservableCollection<EmojiRenderStyle> _allStyles;
         private EmojiRenderStyle? _currentStyle;
+        /// <summary>
+        /// Set when the file failed to load and could not be copied aside either; saves are then
+        /// skipped for this run so the defaults never overwrite the saved custom styles.
+        /// </summary>
+        private bool _saveBlocked;
 
         public static EmojiRenderStyleService Instance
         {
@@ -102,14 +107,16 @@ namespace EmojiTyping.Core.Services
                 {
                     string json = File.ReadAllText(_configPath);
                     // A JSON literal "null" deserializes to null and is replaced with defaults;
-                    // malformed JSON is caught below and also gives defaults, and the file is
-                    // overwritten on the next save.
+                    // malformed JSON is caught below and also gives defaults, after the file is
+                    // copied to emoji_render_styles.json.bak, which the next save leaves alone.
                     _data = JsonSerializer.Deserialize<EmojiRenderStyleData>(json) ?? new EmojiRenderStyleData();
                 }
             }
             catch
             {
                 _data = new EmojiRenderStyleData();
+                try { File.Copy(_configPath, _configPath + ".bak", true); }
+                catch { _saveBlocked = true; }
             }
 
             // 加载保存的自定义风格（从配置）
@@ -168,6 +175,7 @@ namespace EmojiTyping.Core.Services
 
         private void SaveConfig()
         {
+            if (_saveBlocked) return;
             try
             {
                 // Only non-built-in styles are written; untouched presets are rebuilt from code on

@@ -140,9 +140,9 @@ namespace EmojiTyping.Core.Services
             {
                 if (!Enabled) return EmotionType.Neutral;
 
-                // Input must not be null, or ToLower throws. Lowercasing and removing spaces here
-                // matches the way keys were normalized, so "Kai Xin" finds "kaixin".
-                var cleanPinyin = pinyin.ToLower().Replace(" ", "");
+                // Input must not be null, or ToLowerInvariant throws. Lowercasing and removing
+                // spaces here matches the way keys were normalized, so "Kai Xin" finds "kaixin".
+                var cleanPinyin = pinyin.ToLowerInvariant().Replace(" ", "");
 
                 // 检查拼音长度是否符合要求
                 if (cleanPinyin.Length < MinMatchLength && !UseExactMatchOnly)
@@ -167,18 +167,24 @@ namespace EmojiTyping.Core.Services
                 // 模糊匹配
                 if (EnableFuzzyMatch)
                 {
-                    // Dictionary order decides the winner, and the first hit in either direction
-                    // is returned. Single-letter keys such as "a" or "o" are contained in most
-                    // longer inputs, so fuzzy results depend heavily on which entries come first.
+                    // The hit with the longest overlap wins, so "shangxinle" finds "shangxin"
+                    // (Sad) rather than the short Happy key "xi" inside it; dictionary order only
+                    // breaks ties.
+                    EmotionType? best = null;
+                    var bestLength = -1;
                     foreach (var kvp in _reverseMap)
                     {
                         // An empty input is contained in every key, so it matches the first entry
                         // here.
-                        if (cleanPinyin.Contains(kvp.Key) || kvp.Key.Contains(cleanPinyin))
+                        if ((cleanPinyin.Contains(kvp.Key) || kvp.Key.Contains(cleanPinyin))
+                            && Math.Min(kvp.Key.Length, cleanPinyin.Length) > bestLength)
                         {
-                            return kvp.Value;
+                            best = kvp.Value;
+                            bestLength = Math.Min(kvp.Key.Length, cleanPinyin.Length);
                         }
                     }
+                    if (best != null)
+                        return best.Value;
                 }
 
                 // 前缀匹配
@@ -211,7 +217,7 @@ namespace EmojiTyping.Core.Services
 
                 foreach (var pinyin in pinyins)
                 {
-                    var cleanPinyin = pinyin.ToLower().Replace(" ", "");
+                    var cleanPinyin = pinyin.ToLowerInvariant().Replace(" ", "");
                     EmotionPinyinMap[emotion].Add(cleanPinyin);
                     // A later mapping overwrites any earlier emotion for the same word, including
                     // built-in words. Duplicates are appended to the list again.

@@ -20,6 +20,11 @@ namespace EmojiTyping.Core.Services
         private readonly string _feedbackFilePath;
         private readonly ApiService _apiService;
         private FeedbackHistoryData _historyData = null!;
+        /// <summary>
+        /// Set when the history file failed to load and could not be copied aside either; saves are
+        /// then skipped for this run so the empty history never overwrites it.
+        /// </summary>
+        private bool _saveBlocked;
 
         /// <summary>
         /// 距离上次提交X分钟内不允许再次提交
@@ -222,18 +227,21 @@ namespace EmojiTyping.Core.Services
                 {
                     var json = File.ReadAllText(_feedbackFilePath);
                     // A missing or corrupt file starts an empty history, which also clears the
-                    // rate limit.
+                    // rate limit. A corrupt one is first copied to feedback_history.json.bak.
                     _historyData = JsonSerializer.Deserialize<FeedbackHistoryData>(json) ?? new FeedbackHistoryData();
                 }
             }
             catch (Exception)
             {
                 _historyData = new FeedbackHistoryData();
+                try { File.Copy(_feedbackFilePath, _feedbackFilePath + ".bak", true); }
+                catch (Exception) { _saveBlocked = true; }
             }
         }
 
         private void SaveHistory()
         {
+            if (_saveBlocked) return;
             try
             {
                 var json = JsonSerializer.Serialize(_historyData, new JsonSerializerOptions

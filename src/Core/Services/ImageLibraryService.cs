@@ -30,7 +30,11 @@ namespace EmojiTyping.Core.Services
         private readonly string _imageLibraryFolder;
         private readonly string _oldUserImagesFolder;
 
-        private Dictionary<string, List<EmojiItem>> _imagesByCategory;
+        /// <summary>
+        /// Concurrent, since the worker of LoadAllImagesAsync and background callers of
+        /// GetImagesByCategory rescan or read it while the UI thread rescans, imports or deletes.
+        /// </summary>
+        private ConcurrentDictionary<string, List<EmojiItem>> _imagesByCategory;
         private bool _isLoaded;
 
         /// <summary>
@@ -48,7 +52,7 @@ namespace EmojiTyping.Core.Services
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "EmojiTyping", "Images");
 
-            _imagesByCategory = new Dictionary<string, List<EmojiItem>>();
+            _imagesByCategory = new ConcurrentDictionary<string, List<EmojiItem>>();
 
             // InitializeImageLibrary repeats this existence check, so this guard only avoids a
             // redundant call.
@@ -133,7 +137,7 @@ namespace EmojiTyping.Core.Services
             // cheap.
             var gifPaths = images
                 .Where(img => img.Type == EmojiItemType.Image && 
-                             img.ImageFormat?.ToLower() == "gif")
+                             img.ImageFormat?.ToLowerInvariant() == "gif")
                 .Select(img => img.ImagePath)
                 .Where(path => !_gifCache.ContainsKey(path))
                 .ToList();
@@ -263,7 +267,7 @@ namespace EmojiTyping.Core.Services
             // 收集所有图片路径
             var allImagePaths = new List<string>();
             // This reads the category map that LoadAllCategories has just rebuilt on the same
-            // thread. No other writer is synchronized with it.
+            // thread. Other threads may change it meanwhile, which the concurrent map tolerates.
             foreach (var images in _imagesByCategory.Values)
             {
                 allImagePaths.AddRange(images.Select(img => img.ImagePath));
@@ -802,7 +806,7 @@ namespace EmojiTyping.Core.Services
                 Directory.Delete(categoryFolder, recursive: true);
                 
                 // 从缓存中移除
-                _imagesByCategory.Remove(categoryName);
+                _imagesByCategory.TryRemove(categoryName, out _);
                 
                 return true;
             }
@@ -846,7 +850,7 @@ namespace EmojiTyping.Core.Services
                 if (_imagesByCategory.ContainsKey(oldName))
                 {
                     var images = _imagesByCategory[oldName];
-                    _imagesByCategory.Remove(oldName);
+                    _imagesByCategory.TryRemove(oldName, out _);
                     _imagesByCategory[newName] = images;
                     
                     // 更新每个图片项的ImagePath
@@ -912,8 +916,10 @@ namespace EmojiTyping.Core.Services
                 bitmap.Freeze(); // 冻结以提高性能
                 
                 // 使用BitmapFrame获取原始帧
+                // 从自己打开的流解码，返回前即关闭，文件随后可被删除或改名
+                using var stream = File.OpenRead(imagePath);
                 var decoder = BitmapDecoder.Create(
-                    new Uri(imagePath, UriKind.Absolute),
+                    stream,
                     BitmapCreateOptions.DelayCreation,
                     BitmapCacheOption.None);
                 

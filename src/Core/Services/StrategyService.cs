@@ -271,6 +271,9 @@ public class StrategyService
 
     private readonly string _configPath;
     private StrategyConfig _config;
+    // Set when the file failed to load and could not be copied aside either; saves are then
+    // skipped for this run so the defaults never overwrite the user's strategies.
+    private bool _saveBlocked;
 
     public StrategyService()
     {
@@ -497,7 +500,8 @@ public class StrategyService
                 var json = File.ReadAllText(_configPath);
                 // A file that deserializes to null falls back to the defaults. Any read or parse
                 // error is handled by the catch below, which uses the defaults without writing
-                // them. The file on disk is then left as it was until the next save replaces it.
+                // them and first keeps a copy of the file as strategies.json.bak; if even the copy
+                // fails (e.g. the file is locked), nothing is saved this run, so the file survives.
                 _config = JsonSerializer.Deserialize<StrategyConfig>(json, new JsonSerializerOptions { IncludeFields = true }) ?? CreateDefaultConfig();
                 // 兼容旧版：为缺少新内置策略的用户补充
                 AddMissingBuiltInStrategies();
@@ -511,6 +515,8 @@ public class StrategyService
         catch (Exception)
         {
             _config = CreateDefaultConfig();
+            try { File.Copy(_configPath, _configPath + ".bak", true); }
+            catch (Exception) { _saveBlocked = true; }
         }
     }
 
@@ -547,6 +553,7 @@ public class StrategyService
 
     private void SaveConfig()
     {
+        if (_saveBlocked) return;
         try
         {
             var json = JsonSerializer.Serialize(_config, new JsonSerializerOptions
