@@ -583,13 +583,15 @@ public partial class MainWindow : Window
     /// </summary>
     private async void LoadPlatformEmojiContent(List<string> emojis)
     {
-        // The flag makes TextChanged ignore the Text assignment below. The finally block clears it
-        // even if the preview update throws.
+        // The flag makes TextChanged ignore the Text assignment below and is cleared right after
+        // it, so edits made while the preview is still being built are saved. The finally block
+        // clears it even if the assignment throws.
         _isBatchLoadingEmojis = true; // ⚡ 开始批量加载 ⚡
 
         try
         {
             PlatformEmojiTextBox.Text = string.Join(Environment.NewLine, emojis);
+            _isBatchLoadingEmojis = false;
             PlatformEmojiPreview.ItemsSource = _platformEmojiPreviews;
             // A caret index of -1 skips the scroll sync, so the view is not moved when content is
             // loaded.

@@ -611,7 +611,7 @@ namespace EmojiTyping
                     return string.Empty;
 
                 EmojiTyping.Core.WindowsApi.NativeMethods.GetWindowThreadProcessId(foregroundWindow, out uint processId);
-                var process = System.Diagnostics.Process.GetProcessById((int)processId);
+                using var process = System.Diagnostics.Process.GetProcessById((int)processId);
                 return process.ProcessName;
             }
             catch (Exception)

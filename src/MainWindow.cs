@@ -358,9 +358,32 @@ namespace EmojiTyping
                     _previewCanvas.Children.Add(emoji);
                 }
 
-                // The hammer is only drawn as an emoji fallback; when the hammer image exists
-                // nothing is added here.
-                if (!File.Exists(mokugyoHammerPath))
+                // The hammer image, loaded like the fish, stands at the fish's upper right; when the
+                // file is absent a hammer emoji is drawn instead.
+                if (File.Exists(mokugyoHammerPath))
+                {
+                    var mokugyoHammerImage = new BitmapImage();
+                    mokugyoHammerImage.BeginInit();
+                    mokugyoHammerImage.UriSource = new Uri(mokugyoHammerPath, UriKind.Absolute);
+                    mokugyoHammerImage.CacheOption = BitmapCacheOption.OnLoad;
+                    mokugyoHammerImage.DecodePixelHeight = 240;
+                    mokugyoHammerImage.EndInit();
+                    mokugyoHammerImage.Freeze();
+
+                    // The same 40×120 size as the mallet in the overlay effect.
+                    var hammerImg = new System.Windows.Controls.Image
+                    {
+                        Source = mokugyoHammerImage,
+                        Width = 40,
+                        Height = 120,
+                        Stretch = Stretch.Uniform
+                    };
+
+                    Canvas.SetLeft(hammerImg, (_previewCanvas!.Width + 120) / 2 - 20);
+                    Canvas.SetTop(hammerImg, (_previewCanvas.Height - 120) / 2 - 30);
+                    _previewCanvas.Children.Add(hammerImg);
+                }
+                else
                 {
                     var emoji = new Emoji.Wpf.TextBlock
                     {

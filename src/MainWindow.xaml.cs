@@ -311,6 +311,7 @@ namespace EmojiTyping
                 }
             }
             catch (Exception) {
+                CuteMessageBox.Warning(this, "操作失败，请重试", "错误");
             }
         }
 
@@ -436,7 +437,7 @@ namespace EmojiTyping
 
                 if (_previewAnimationTimer != null)
                 {
-                    // Both the frame timer and the storyboard are stopped before the canvas is
+                    // The frame timer and the storyboards are stopped before the canvas is
                     // cleared, so no tick or animation keeps driving elements that have been
                     // removed.
                     _previewAnimationTimer.Stop();
@@ -446,6 +447,16 @@ namespace EmojiTyping
                 {
                     _currentPreviewStoryboard.Stop();
                     _currentPreviewStoryboard = null;
+                }
+
+                // 停止所有正在运行的预览动画
+                if (_currentPreviewStoryboards != null)
+                {
+                    foreach (var sb in _currentPreviewStoryboards)
+                    {
+                        sb.Stop();
+                    }
+                    _currentPreviewStoryboards.Clear();
                 }
 
                 // 清空预览画布

@@ -65,13 +65,15 @@ namespace EmojiTyping.UI.Controls
             get { return (double)GetValue(MinValueProperty); }
             // The clamp runs only through this wrapper. Bindings, styles and direct SetValue calls
             // bypass it, so MinValue can still leave the range by those routes.
-            set { SetValue(MinValueProperty, Math.Clamp(value, Minimum, MaxValue)); }
+            // When Minimum has been raised above MaxValue, the value is pinned to Minimum instead of
+            // handing Math.Clamp an inverted range, which throws.
+            set { SetValue(MinValueProperty, Math.Clamp(value, Minimum, Math.Max(Minimum, MaxValue))); }
         }
 
         public double MaxValue
         {
             get { return (double)GetValue(MaxValueProperty); }
-            set { SetValue(MaxValueProperty, Math.Clamp(value, MinValue, Maximum)); }
+            set { SetValue(MaxValueProperty, Math.Clamp(value, Math.Min(MinValue, Maximum), Maximum)); }
         }
 
         public string ValueFormat

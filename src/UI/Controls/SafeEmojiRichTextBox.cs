@@ -106,11 +106,21 @@ namespace EmojiTyping.UI.Controls
                             ExtractInlinesContent(paragraph.Inlines, selStart, selEnd, result);
                         }
                     }
+                    else if (block.ContentEnd.CompareTo(selStart) > 0 && block.ContentStart.CompareTo(selEnd) < 0)
+                    {
+                        // 列表、表格等其他块：取其与选区的交集，按 TextPointer 扫描提取
+                        if (!isFirstParagraph) result.Append(Environment.NewLine);
+                        isFirstParagraph = false;
+
+                        var bStart = selStart.CompareTo(block.ContentStart) > 0 ? selStart : block.ContentStart;
+                        var bEnd = selEnd.CompareTo(block.ContentEnd) < 0 ? selEnd : block.ContentEnd;
+                        result.Append(ExtractContentByTextPointer(bStart, bEnd));
+                    }
                 }
 
                 string content = result.ToString();
-                // When the paragraph walk yields nothing, for example a selection that lies
-                // outside top-level paragraphs, the content is read with a pointer scan instead.
+                // When the block walk yields nothing, the content is read with a pointer scan
+                // over the whole selection instead.
                 if (string.IsNullOrEmpty(content))
                 {
                     content = ExtractContentByTextPointer(selStart, selEnd);
@@ -179,8 +189,8 @@ namespace EmojiTyping.UI.Controls
                         }
                         else
                         {
-                            // 最后尝试使用TextRange
-                            var fallbackRange = new TextRange(iStart, iEnd);
+                            // 最后尝试使用TextRange（取元素的外边界，软换行等空元素才能得到换行）
+                            var fallbackRange = new TextRange(inline.ElementStart, inline.ElementEnd);
                             sb.Append(fallbackRange.Text);
                         }
                     }
@@ -275,12 +285,15 @@ namespace EmojiTyping.UI.Controls
                     case TextPointerContext.ElementStart:
                         // 检查是否是emoji或其他内容元素
                         var adjacentForElement = current.GetAdjacentElement(LogicalDirection.Forward);
-                        if (adjacentForElement != null && !processedElements.Contains(adjacentForElement))
+                        // 软换行处，以及选区内后续段落（列表项、单元格中的段落）之前，补上换行
+                        if (adjacentForElement is LineBreak || (adjacentForElement is Paragraph && result.Length > 0))
+                            result.Append(Environment.NewLine);
+                        // A Run is skipped: its text is read by the Text case below, clipped to
+                        // the selection, so it is neither doubled nor taken beyond the selection.
+                        if (adjacentForElement != null && !(adjacentForElement is Run) && !processedElements.Contains(adjacentForElement))
                         {
                             processedElements.Add(adjacentForElement);
-                            // An element with a Text property contributes all of it. Its inner
-                            // text runs are still visited afterwards, so the same text can appear
-                            // twice.
+                            // An element with a Text property contributes all of it.
                             ExtractFromElement(adjacentForElement, result);
                         }
                         break;
@@ -374,10 +387,6 @@ namespace EmojiTyping.UI.Controls
 
                     if (!string.IsNullOrEmpty(emojiAwareContent))
                     {
-                        // Cancels the built-in copy before the clipboard is written here, so the
-                        // two never race.
-                        e.CancelCommand(); // 取消默认的复制行为
-
                         // 创建包含正确内容的数据对象，使用多种格式确保兼容性
                         var dataObject = new DataObject();
 
@@ -387,6 +396,10 @@ namespace EmojiTyping.UI.Controls
 
                         // 使用 Clipboard API 来确保兼容性
                         Clipboard.SetDataObject(dataObject, true);
+
+                        // The built-in copy is cancelled only once the clipboard is written here;
+                        // if the write throws, it goes ahead as the handler below says.
+                        e.CancelCommand(); // 取消默认的复制行为
                     }
                 }
             }

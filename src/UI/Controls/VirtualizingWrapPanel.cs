@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -62,6 +63,25 @@ namespace EmojiTyping.UI.Controls
         protected override void OnItemsChanged(object sender, ItemsChangedEventArgs args)
         {
             base.OnItemsChanged(sender, args);
+            // The generator has already dropped the containers of removed and moved items, and
+            // holds a new container for a replaced one; the old containers leave InternalChildren
+            // here (a replaced item is unrealized too, so the next measure inserts its container).
+            if (args.ItemUICount > 0)
+            {
+                switch (args.Action)
+                {
+                    case NotifyCollectionChangedAction.Remove:
+                        RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                        break;
+                    case NotifyCollectionChangedAction.Replace:
+                        GetGenerator().Remove(args.Position, args.ItemUICount);
+                        RemoveInternalChildRange(args.Position.Index, args.ItemUICount);
+                        break;
+                    case NotifyCollectionChangedAction.Move:
+                        RemoveInternalChildRange(args.OldPosition.Index, args.ItemUICount);
+                        break;
+                }
+            }
             InvalidateMeasure();
             InvalidateArrange();
         }
@@ -91,6 +111,9 @@ namespace EmojiTyping.UI.Controls
             // 96-wide items gives 4 per row, and 1000 items then need ceil(1000 / 4) = 250 rows.
             _itemsPerRow = Math.Max(1, (int)(viewportWidth / _itemWidth));
             _totalRows = (int)Math.Ceiling((double)itemCount / _itemsPerRow);
+            // After the item count shrinks, the old offset may lie past the new extent; it is
+            // pulled back into range so that the visible rows are still generated.
+            _offset.Y = Math.Max(0, Math.Min(_offset.Y, _totalRows * _itemHeight - viewportHeight));
 
             // 确定可见行范围
             int firstVisibleRow = (int)Math.Floor(_offset.Y / _itemHeight);
