@@ -95,11 +95,23 @@ namespace EmojiTyping.UI.Windows
             colorTextBox.TextChanged += ColorTextBox_TextChanged;
             Grid.SetColumn(colorTextBox, 1);
 
+            // A stored colour text that does not parse (Save keeps text as typed) gets a black
+            // swatch, as in the preview, instead of stopping the editor from opening.
+            Color swatchColor;
+            try
+            {
+                swatchColor = (Color)ColorConverter.ConvertFromString(colorHex);
+            }
+            catch
+            {
+                swatchColor = Colors.Black;
+            }
+
             var colorButton = new Button
             {
                 Width = 32,
                 Height = 32,
-                Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colorHex)),
+                Background = new SolidColorBrush(swatchColor),
                 BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#D0D0D0")),
                 BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand,

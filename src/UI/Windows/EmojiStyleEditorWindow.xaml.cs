@@ -387,7 +387,7 @@ namespace EmojiTyping.UI.Windows
         /// Shared by both list boxes. Only user selections get here; programmatic ones run under
         /// _isLoading.
         /// </summary>
-        private void StyleListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private async void StyleListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_isLoading) return;
             
@@ -402,6 +402,8 @@ namespace EmojiTyping.UI.Windows
             
             // 显示加载状态
             ShowLoading();
+            // 先让出一次 UI 线程，加载遮罩渲染出来后再切换样式
+            await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
             // Setting the other list's SelectedItem to null raises SelectionChanged again, and
             // this guard stops that from recursing.
             _isLoading = true;
@@ -744,22 +746,20 @@ namespace EmojiTyping.UI.Windows
                 
                 if (_editingStyle.ColorMode == FontColorMode.Multi)
                 {
-                    // In multi mode only the colour-dependent parts are refreshed here. Size,
-                    // font, padding and corners keep the values last set in solid mode or in XAML.
+                    // In multi mode the timer redraws the colours every 3 s. Size, font, padding
+                    // and corners are built below as in solid mode.
                     if (!_rainbowPreviewTimer.IsEnabled)
                     {
                         _rainbowPreviewTimer.Start();
                     }
-                    UpdateRainbowPreviewColor();
                 }
-                else
+                else if (_rainbowPreviewTimer.IsEnabled)
                 {
-                    if (_rainbowPreviewTimer.IsEnabled)
-                    {
-                        _rainbowPreviewTimer.Stop();
-                    }
-                    
-                    // 确保纯色模式下预览颜色不变
+                    _rainbowPreviewTimer.Stop();
+                }
+                
+                {
+                    // 确保纯色模式下预览颜色不变（多色模式下取一个新颜色）
                     _editingStyle.UpdatePreviewColor();
                     
                     var previewText = FindName("PreviewText") as Emoji.Wpf.TextBlock;
@@ -918,9 +918,9 @@ namespace EmojiTyping.UI.Windows
             if (MultiColorPanel != null)
                 MultiColorPanel.Visibility = isMultiColor ? Visibility.Visible : Visibility.Collapsed;
             
-            // The list is built only the first time multi mode is shown. After that, the scheme
-            // handlers keep it current.
-            if (isMultiColor && MultiColorSchemeListPanel != null && MultiColorSchemeListPanel.Children.Count == 0)
+            // The list is rebuilt each time multi mode is shown, so its highlight follows the style
+            // now being edited rather than one loaded earlier.
+            if (isMultiColor && MultiColorSchemeListPanel != null)
             {
                 GenerateMultiColorSchemeList();
             }
@@ -955,7 +955,7 @@ namespace EmojiTyping.UI.Windows
 
         /// <summary>
         /// Builds one row for a scheme. The row selects the scheme on click, and the edit and
-        /// delete buttons appear on hover. Built-in schemes still get a delete button.
+        /// delete buttons appear on hover. Built-in schemes get no delete button.
         /// </summary>
         private void AddMultiColorSchemeListItem(string name, MultiColorType type, string[] colors, string schemeId, bool isBuiltIn)
         {
@@ -985,7 +985,7 @@ namespace EmojiTyping.UI.Windows
                 {
                     Width = 14,
                     Height = 14,
-                    Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colors[i])),
+                    Background = new SolidColorBrush(ParseColor(colors[i], Colors.Black)), // 无法解析的颜色文字显示为黑色，不让列表构建中断
                     CornerRadius = new CornerRadius(2),
                     Margin = new Thickness(0, 0, 4, 0)
                 };
@@ -1031,7 +1031,9 @@ namespace EmojiTyping.UI.Windows
             var deleteButton = new Button
             {
                 Style = FindResource("DeleteButtonStyle") as Style,
-                Tag = schemeId
+                Tag = schemeId,
+                // 预设配色方案没有 Id，不能删除
+                Visibility = isBuiltIn ? Visibility.Collapsed : Visibility.Visible
             };
             deleteButton.Click += (s, e) =>
             {
@@ -1285,6 +1287,7 @@ namespace EmojiTyping.UI.Windows
             if (result != null)
             {
                 FontColorTextBox.Text = result;
+                FontOpacitySlider.Value = GetAlphaFromHex(result) * 100 / 255.0;
                 UpdateColorButtonBackground(FontColorButton, result);
             }
         }
@@ -1295,6 +1298,7 @@ namespace EmojiTyping.UI.Windows
             if (result != null)
             {
                 FontShadowColorTextBox.Text = result;
+                FontShadowOpacitySlider.Value = GetAlphaFromHex(result) * 100 / 255.0;
                 UpdateColorButtonBackground(FontShadowColorButton, result);
             }
         }
@@ -1305,6 +1309,7 @@ namespace EmojiTyping.UI.Windows
             if (result != null)
             {
                 BgShadowColorTextBox.Text = result;
+                BgShadowOpacitySlider.Value = GetAlphaFromHex(result) * 100 / 255.0;
                 UpdateColorButtonBackground(BgShadowColorButton, result);
             }
         }
@@ -1315,8 +1320,7 @@ namespace EmojiTyping.UI.Windows
             if (result != null)
             {
                 BackgroundColorTextBox.Text = result;
-                // Only the background resyncs its opacity slider from the picked colour. The other
-                // pickers leave their sliders as they were.
+                // Like the other pickers, the opacity slider is resynced from the picked colour.
                 BackgroundOpacitySlider.Value = GetAlphaFromHex(result) * 100 / 255.0;
                 UpdateColorButtonBackground(BackgroundColorButton, result);
             }
@@ -1328,13 +1332,14 @@ namespace EmojiTyping.UI.Windows
             if (result != null)
             {
                 BorderColorTextBox.Text = result;
+                BorderOpacitySlider.Value = GetAlphaFromHex(result) * 100 / 255.0;
                 UpdateColorButtonBackground(BorderColorButton, result);
             }
         }
         
         /// <summary>
-        /// Returns "#AARRGGBB", or null on cancel. Text that cannot be parsed leaves the dialog at
-        /// its default colour.
+        /// Returns "#AARRGGBB" with the current colour's alpha, or null on cancel. Text that cannot
+        /// be parsed leaves the dialog at its default colour.
         /// </summary>
         private string ShowColorDialog(string currentColor)
         {
@@ -1357,9 +1362,11 @@ namespace EmojiTyping.UI.Windows
             if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 var selectedColor = colorDialog.Color;
-                // X2 pads each channel to two hex digits. For example, A=255, R=16, G=0, B=171
-                // gives "#FF1000AB".
-                return $"#{selectedColor.A:X2}{selectedColor.R:X2}{selectedColor.G:X2}{selectedColor.B:X2}";
+                // The dialog has no alpha, so the current colour's alpha is kept, or FF when it is
+                // fully transparent. X2 pads each channel to two hex digits. For example, A=255,
+                // R=16, G=0, B=171 gives "#FF1000AB".
+                int alpha = GetAlphaFromHex(currentColor);
+                return $"#{(alpha > 0 ? alpha : 255):X2}{selectedColor.R:X2}{selectedColor.G:X2}{selectedColor.B:X2}";
             }
             
             return null;
@@ -1556,13 +1563,12 @@ namespace EmojiTyping.UI.Windows
                 EmojiRenderStyleService.Instance.UpdateStyle(_editingStyle);
             }
             
-            // Switches to the instance the service now holds. Later edits must be cloned again
-            // before they can be made safely; here they go to that stored instance until another
-            // style is loaded.
+            // Switches to a fresh copy of the instance the service now holds, so later edits and
+            // previews stay off the stored style until the next Save or Apply.
             var updatedStyle = EmojiRenderStyleService.Instance.GetStyleById(_editingStyle.Id);
             if (updatedStyle != null)
             {
-                _editingStyle = updatedStyle;
+                _editingStyle = updatedStyle.Clone(true);
             }
             
             // The list is reloaded so a new style, or a changed name, appears. Selecting it
@@ -1666,8 +1672,8 @@ namespace EmojiTyping.UI.Windows
         }
         
         /// <summary>
-        /// Applies and closes. Unmodified styles are not written again, and blank names are checked
-        /// only for new styles.
+        /// Applies and closes. Unmodified styles are not written again, and a modified style with a
+        /// blank name is rejected as in Save.
         /// </summary>
         private void ApplyStyleButton_Click(object sender, RoutedEventArgs e)
         {
@@ -1678,13 +1684,13 @@ namespace EmojiTyping.UI.Windows
             
             if (_isModified)
             {
+                if (string.IsNullOrWhiteSpace(StyleNameTextBox.Text))
+                {
+                    CuteMessageBox.Show(this, "请输入样式名称", "提示", CuteMessageType.Info);
+                    return;
+                }
                 if (_isNewStyle)
                 {
-                    if (string.IsNullOrWhiteSpace(StyleNameTextBox.Text))
-                    {
-                        CuteMessageBox.Show(this, "请输入样式名称", "提示", CuteMessageType.Info);
-                        return;
-                    }
                     EmojiRenderStyleService.Instance.AddStyle(_editingStyle);
                 }
                 else

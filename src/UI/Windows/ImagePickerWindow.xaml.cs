@@ -367,6 +367,7 @@ namespace EmojiTyping.UI.Windows
             if (openFileDialog.ShowDialog() == true)
             {
                 int successCount = 0;
+                int failedCount = 0;
                 foreach (var filePath in openFileDialog.FileNames)
                 {
                     try
@@ -378,10 +379,15 @@ namespace EmojiTyping.UI.Windows
                         {
                             successCount++;
                         }
+                        else
+                        {
+                            failedCount++;
+                        }
                     }
                     catch (Exception)
                     {
                         // 导入失败
+                        failedCount++;
                     }
                 }
 
@@ -390,6 +396,11 @@ namespace EmojiTyping.UI.Windows
                     CuteMessageBox.Success(this, $"成功导入 {successCount} 张图片。", "成功");
                     // Reloads only if at least one file was imported.
                     ReloadCategories();
+                }
+
+                if (failedCount > 0)
+                {
+                    CuteMessageBox.Error(this, $"有 {failedCount} 张图片导入失败。", "导入失败");
                 }
             }
         }
@@ -719,6 +730,9 @@ namespace EmojiTyping.UI.Windows
             // 清空选中状态
             _selectedForDeletion.Clear();
             UpdateDeleteButton();
+            // 已删除的图片同时移出待返回的选择，确认时不再交回已删除的文件
+            _selectedImages.RemoveAll(img => deletedImagePaths.Contains(img.ImagePath));
+            UpdateSelectedPanel();
             ReloadCategories();
         }
 
@@ -992,6 +1006,7 @@ namespace EmojiTyping.UI.Windows
             var targetCategory = string.IsNullOrEmpty(_currentCategory) ? "我的图片" : _currentCategory;
 
             int successCount = 0;
+            int failedCount = 0;
 
             try
             {
@@ -1009,6 +1024,8 @@ namespace EmojiTyping.UI.Windows
                             var imageItem = ImageLibraryService.Instance.ImportImage(file, targetCategory);
                             if (imageItem != null)
                                 successCount++;
+                            else
+                                failedCount++;
                         }
                     }
                 }
@@ -1016,7 +1033,7 @@ namespace EmojiTyping.UI.Windows
                 // 2. 尝试处理位图拖放 (Bitmap)
                 if (successCount == 0 && e.Data.GetDataPresent(DataFormats.Bitmap))
                 {
-                    var bitmap = e.Data.GetData(DataFormats.Bitmap) as System.Drawing.Bitmap;
+                    var bitmap = e.Data.GetData(DataFormats.Bitmap) as System.Windows.Media.Imaging.BitmapSource;
                     if (bitmap != null)
                     {
                         // 保存位图到临时文件
@@ -1062,9 +1079,10 @@ namespace EmojiTyping.UI.Windows
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // 拖放处理失败
+                // 拖放处理失败，其余项目不再导入
+                CuteMessageBox.Error(this, $"拖放导入失败：{ex.Message}", "导入失败");
             }
 
             // 隐藏拖入遮罩
@@ -1075,6 +1093,11 @@ namespace EmojiTyping.UI.Windows
                 CuteMessageBox.Success(this, $"成功导入 {successCount} 张图片到【{targetCategory}】分类。", "成功");
                 // Reload happens only after at least one import.
                 ReloadCategories();
+            }
+
+            if (failedCount > 0)
+            {
+                CuteMessageBox.Error(this, $"有 {failedCount} 张图片导入失败。", "导入失败");
             }
 
             e.Handled = true;
@@ -1131,7 +1154,7 @@ namespace EmojiTyping.UI.Windows
                     return true;
 
                 // 尝试匹配其他可能的格式
-                var lowerFormat = format.ToLower();
+                var lowerFormat = format.ToLowerInvariant();
                 // Matching is by substring. For example, "PNG" or "image/jpeg" are accepted even
                 // though Drop only reads FileDrop, Bitmap and Html.
                 if (lowerFormat.Contains("image") ||
@@ -1162,14 +1185,21 @@ namespace EmojiTyping.UI.Windows
         /// <summary>
         /// 将位图保存到临时文件
         /// </summary>
-        private string? SaveBitmapToTemp(System.Drawing.Bitmap bitmap)
+        private string? SaveBitmapToTemp(System.Windows.Media.Imaging.BitmapSource bitmap)
         {
             try
             {
                 // The Guid keeps parallel or repeated drops from overwriting each other's
                 // temporary file.
                 var tempPath = Path.Combine(Path.GetTempPath(), $"drag_{Guid.NewGuid()}.png");
-                bitmap.Save(tempPath, System.Drawing.Imaging.ImageFormat.Png);
+                // WPF drop data hands bitmaps over as a BitmapSource, so it is written out with
+                // the PNG encoder.
+                var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+                using (var stream = File.Create(tempPath))
+                {
+                    encoder.Save(stream);
+                }
                 return tempPath;
             }
             catch
@@ -1212,7 +1242,7 @@ namespace EmojiTyping.UI.Windows
             if (string.IsNullOrEmpty(url))
                 return false;
 
-            var lowerUrl = url.ToLower();
+            var lowerUrl = url.ToLowerInvariant();
             // Regex matches always end in one of these extensions, so every extracted URL passes
             // this check.
             return lowerUrl.EndsWith(".jpg") ||
@@ -1239,7 +1269,7 @@ namespace EmojiTyping.UI.Windows
 
                 // 确定文件扩展名
                 var extension = ".png";
-                var lowerUrl = url.ToLower();
+                var lowerUrl = url.ToLowerInvariant();
                 // The extension is picked by substring. ".jpg" or ".jpeg" anywhere gives .jpg,
                 // then ".gif" gives .gif, and everything else, including .webp and .bmp, is saved
                 // as .png.

@@ -19,6 +19,11 @@ namespace EmojiTyping.UI.Windows
         private bool _isLoadingParams = false;
         private DispatcherTimer? _previewTimer;
         private DispatcherTimer? _caretBlinkTimer;
+        /// <summary>
+        /// Defaults picked by the reset button. They stay here until Save, so Cancel or a
+        /// built-in strategy leaves the caller's parameters untouched.
+        /// </summary>
+        private EmojiTyping.Core.Effects.EffectParams? _resetParams;
         
         /// <summary>
         /// 编辑后的策略（保存后可访问）
@@ -149,7 +154,7 @@ namespace EmojiTyping.UI.Windows
             double startY = Canvas.GetTop(MockCaret);
             
             // 应用动画参数到初始位置（添加随机偏移）
-            var parameters = _strategy.EffectParams;
+            var parameters = _resetParams ?? _strategy.EffectParams;
             if (parameters != null)
             {
                 double offsetX = GetRandomInRange(parameters.InitialOffsetX.Min, parameters.InitialOffsetX.Max);
@@ -175,7 +180,7 @@ namespace EmojiTyping.UI.Windows
         /// </summary>
         private void CreateAnimationForEffect(TextBlock emojiText)
         {
-            var parameters = _strategy.EffectParams;
+            var parameters = _resetParams ?? _strategy.EffectParams;
             if (parameters == null)
             {
                 // This fallback is used only for this one animation and is not stored on the
@@ -283,7 +288,7 @@ namespace EmojiTyping.UI.Windows
                 _strategy.EffectParams = EmojiTyping.Core.Effects.EffectParams.GetDefault(_strategy.EffectType);
             }
             
-            var params_ = _strategy.EffectParams;
+            var params_ = _resetParams ?? _strategy.EffectParams;
             
             DurationSlider.Value = params_.Duration;
             
@@ -446,9 +451,9 @@ namespace EmojiTyping.UI.Windows
             
             if (result == MessageBoxResult.Yes)
             {
-                // The defaults replace the strategy's parameter object right away, before Save is
-                // pressed. Reloading then moves every slider to match.
-                _strategy.EffectParams = EmojiTyping.Core.Effects.EffectParams.GetDefault(_strategy.EffectType);
+                // The defaults are kept aside and replace the strategy's parameter object only
+                // when Save is pressed. Reloading then moves every slider to match.
+                _resetParams = EmojiTyping.Core.Effects.EffectParams.GetDefault(_strategy.EffectType);
                 LoadAnimationParams();
             }
         }
@@ -462,6 +467,10 @@ namespace EmojiTyping.UI.Windows
                 return;
             }
             
+            if (_resetParams != null)
+            {
+                _strategy.EffectParams = _resetParams;
+            }
             SaveAnimationParams();
             
             // Set IsSaved before closing so the owner can read it after the dialog returns.
