@@ -233,7 +233,7 @@ namespace EmojiTyping.Core.Services
 
                 return new string(emojiChars.ToArray());
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -359,7 +359,7 @@ namespace EmojiTyping.Core.Services
                 // every call.
                 return null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -651,7 +651,7 @@ namespace EmojiTyping.Core.Services
                 
                 return null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
