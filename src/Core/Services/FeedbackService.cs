@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
+using EmojiTyping.Core.Constants;
 using EmojiTyping.Core.Licensing;
 using EmojiTyping.Models;
 
@@ -29,7 +30,7 @@ namespace EmojiTyping.Core.Services
         /// <summary>
         /// 距离上次提交X分钟内不允许再次提交
         /// </summary>
-        public int RateLimitMinutes => 15;
+        public int RateLimitMinutes => ApiConstants.FeedbackRateLimitMinutes;
 
         public FeedbackService()
         {
