@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using EmojiTyping.Core.Constants;
 using EmojiTyping.Models;
 
 namespace EmojiTyping.Core.Services
@@ -424,7 +425,7 @@ namespace EmojiTyping.Core.Services
                 // A separate client is created for each call, so headers added to the shared
                 // client never apply here. Only the User-Agent is copied across.
                 using var httpClient = new HttpClient();
-                httpClient.Timeout = TimeSpan.FromSeconds(30);
+                httpClient.Timeout = TimeSpan.FromSeconds(ApiConstants.ApiTimeoutSeconds);
                 httpClient.DefaultRequestHeaders.Add("User-Agent", _userAgent);
 
                 var response = await httpClient.GetAsync(url, cancellationToken);
