@@ -279,9 +279,9 @@ public class StrategyService
     {
         // The config folder sits under the application's base directory and is created if missing,
         // so the save below can write the file.
-        var appDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config");
-        Directory.CreateDirectory(appDir);
-        _configPath = Path.Combine(appDir, "strategies.json");
+        var configDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config");
+        Directory.CreateDirectory(configDir);
+        _configPath = Path.Combine(configDir, "strategies.json");
         LoadConfig();
     }
 
