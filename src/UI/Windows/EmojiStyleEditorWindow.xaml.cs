@@ -1076,7 +1076,7 @@ namespace EmojiTyping.UI.Windows
         /// </summary>
         private void EditOrCloneScheme(MultiColorType type, string schemeId, string name, string[] colors, bool isBuiltIn)
         {
-            CustomColorScheme schemeToEdit = null;
+            CustomColorScheme schemeToEdit;
             
             if (isBuiltIn || type != MultiColorType.Custom)
             {
