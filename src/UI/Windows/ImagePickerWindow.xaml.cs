@@ -611,11 +611,11 @@ namespace EmojiTyping.UI.Windows
                 if (container != null)
                 {
                     // 遍历容器中的所有子元素
-                    var imageGrid = FindVisualChild<Grid>(container as DependencyObject);
+                    var imageGrid = FindVisualChild<Grid>(container);
                     if (imageGrid != null)
                     {
                         // The mark is looked up by its template name inside the item's Grid.
-                        var selectionMark = (imageGrid as FrameworkElement)?.FindName("SelectionMark") as Border;
+                        var selectionMark = imageGrid.FindName("SelectionMark") as Border;
                         if (selectionMark != null)
                         {
                             var imageItem = ImageGrid.Items[i] as EmojiItem;
@@ -880,7 +880,7 @@ namespace EmojiTyping.UI.Windows
                 if (container != null)
                 {
                     // 查找 ImageBorder（直接作为 Grid 的子元素）
-                    var imageGrid = FindVisualChild<Grid>(container as DependencyObject);
+                    var imageGrid = FindVisualChild<Grid>(container);
                     if (imageGrid != null)
                     {
                         // 遍历所有子元素找到 ImageBorder
