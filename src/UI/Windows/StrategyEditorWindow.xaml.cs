@@ -190,7 +190,7 @@ namespace EmojiTyping.UI.Windows
             
             // 从参数获取动画参数
             double animDuration = parameters.Duration;
-            double sceFactor = GetRandomInRange(parameters.ScaleRange.Min, parameters.ScaleRange.Max);
+            double scaleFactor = GetRandomInRange(parameters.ScaleRange.Min, parameters.ScaleRange.Max);
             double moveDistance = GetRandomInRange(parameters.MoveDistanceRange.Min, parameters.MoveDistanceRange.Max);
             double rotation = GetRandomInRange(parameters.RotationRange.Min, parameters.RotationRange.Max);
             
@@ -217,8 +217,8 @@ namespace EmojiTyping.UI.Windows
             emojiText.RenderTransformOrigin = new Point(0.5, 0.5);
             
             // 缩放动画
-            var scaleAnimX = new DoubleAnimation(1.0, sceFactor, TimeSpan.FromSeconds(animDuration));
-            var scaleAnimY = new DoubleAnimation(1.0, sceFactor, TimeSpan.FromSeconds(animDuration));
+            var scaleAnimX = new DoubleAnimation(1.0, scaleFactor, TimeSpan.FromSeconds(animDuration));
+            var scaleAnimY = new DoubleAnimation(1.0, scaleFactor, TimeSpan.FromSeconds(animDuration));
             Storyboard.SetTarget(scaleAnimX, emojiText);
             Storyboard.SetTargetProperty(scaleAnimX, new PropertyPath("RenderTransform.Children[0].ScaleX"));
             Storyboard.SetTarget(scaleAnimY, emojiText);
