@@ -152,7 +152,6 @@ namespace EmojiTyping.UI.Windows
             }
 
             // 释放动画图片资源
-            AnimatedImageHelper.GetCacheStats();
             // Clears the shared thumbnail cache every time this window closes.
             AnimatedImageHelper.ClearThumbnailCache();
         }
