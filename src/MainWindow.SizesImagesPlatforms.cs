@@ -678,7 +678,7 @@ public partial class MainWindow : Window
                 {
                     if (token.IsCancellationRequested) return null;
 
-                    (Color c, Brush b) colorData = i < lineColorData.Count ? lineColorData[i] : (Colors.Black, (Brush)Brushes.Black);
+                    (Color c, Brush b) colorData = i < lineColorData.Count ? lineColorData[i] : (Colors.Black, Brushes.Black);
                     var item = ProcessEmojiLine(lines[i], isWindowsPlatform, currentStyle, colorData.c, colorData.b);
 
                     // Lines for which ProcessEmojiLine returns null are dropped. Preview rows can

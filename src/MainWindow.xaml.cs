@@ -258,7 +258,7 @@ namespace EmojiTyping
                     foreach (var app in _installedApps)
                         app.IsEnabled = true;
                     
-                    ((System.Windows.Data.CollectionView)AppListPanel.Items).Refresh();
+                    AppListPanel.Items.Refresh();
                     // Every installed app is saved, not just the filtered view, so "enable all"
                     // also switches on apps that are hidden by the current search.
                     _appConfigService.SaveConfig(_installedApps);
@@ -282,7 +282,7 @@ namespace EmojiTyping
                         app.IsEnabled = false;
                     
                     // 刷新列表
-                    ((System.Windows.Data.CollectionView)AppListPanel.Items).Refresh();
+                    AppListPanel.Items.Refresh();
                     
                     // 保存配置
                     _appConfigService.SaveConfig(_installedApps);
