@@ -151,7 +151,6 @@ namespace EmojiTyping
         /// </summary>
         private void MoreSettingsPanel_PreviewClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            var source = e.OriginalSource as System.Windows.FrameworkElement;
         }
 
         /// <summary>
@@ -159,7 +158,7 @@ namespace EmojiTyping
         /// </summary>
         private void CheckElementAtPoint(System.Windows.Point point)
         {
-            var element = System.Windows.Media.VisualTreeHelper.HitTest(this, point)?.VisualHit as System.Windows.FrameworkElement;
+            System.Windows.Media.VisualTreeHelper.HitTest(this, point);
         }
 
         /// <summary>

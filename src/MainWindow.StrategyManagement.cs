@@ -1013,7 +1013,6 @@ namespace EmojiTyping
                 EmojiTyping.Core.Services.EmotionMappingService.EmotionMapper.RecordTrigger(emotionType);
 
                 var emotionEmoji = EmojiTyping.Core.Services.EmotionEmojiSystem.GetEmoji(emotionType, 0);
-                var emotionSet = EmojiTyping.Core.Services.EmotionEmojiSystem.GetEmojiSet(emotionType);
 
                 // 情感表情交给覆盖层，显示在最后一次按键的光标位置，与按键表情的传递方式相同
                 if (!_isRunning || _lastCaretPosition.X < 0 || _lastCaretPosition.Y < 0)
