@@ -237,12 +237,9 @@ namespace EmojiTyping
             // 【关键】在所有操作之前设置标志位，确保相关的事件处理程序能够忽略
             _isLoadingStrategy = true;
 
-            var totalStopwatch = System.Diagnostics.Stopwatch.StartNew();
             // 【关键优化】将 UI 更新操作延迟到下一帧，让左侧列表的“点击波纹”先渲染完成
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                var sw = System.Diagnostics.Stopwatch.StartNew();
-                
                 // 更新选中状态
                 foreach (var s in _strategies)
                 {
@@ -293,15 +290,11 @@ namespace EmojiTyping
                 }
 
                 // 刷新图片列表显示
-                sw.Restart();
                 RefreshSelectedImagesDisplay();
-                sw.Restart();
 
                 _currentPlatformFolder = strategy.PlatformFolderName;
                 LoadPlatformFilterButtons();
-                sw.Restart();
                 LoadPlatformEmojiContent(strategy.PlatformEmojis);
-                sw.Restart();
 
                 // 字号滑块父级绑定保护，防止重复挂载
                 FontSizeMinSlider.ValueChanged -= FontSizeMinSlider_ValueChanged;
@@ -359,8 +352,6 @@ namespace EmojiTyping
                 // The flag is cleared here too, so controls changed after this pass and before the
                 // Background-priority pass will already count as user edits.
                 _isLoadingStrategy = false;
-
-                totalStopwatch.Stop();
             }), System.Windows.Threading.DispatcherPriority.Loaded); // 提高优先级，让刷新在布局挂载后进行
 
             // 【终极呼吸保护】：彻底推迟预览触发与图片素材联动，直到面板挂载动画开始让出主线程！

@@ -128,19 +128,12 @@ namespace EmojiTyping
                 if (_isAppsLoaded && _installedApps != null)
                     return;
                     
-                // The start and end times and the load time are worked out but never read, so
-                // changing them affects nothing.
-                var startTime = DateTime.Now;
-                
                 // 获取已安装的应用列表
                 _installedApps = _appConfigService.GetInstalledApps();
                 AppListPanel.ItemsSource = _installedApps;
                 
                 // 标记为已加载
                 _isAppsLoaded = true;
-                
-                var endTime = DateTime.Now;
-                var loadTime = (endTime - startTime).TotalMilliseconds;
                 
                 // 清空搜索框
                 AppSearchBox.Text = "";
@@ -160,8 +153,6 @@ namespace EmojiTyping
                 if (_isAppsLoaded && _installedApps != null)
                     return;
                     
-                var startTime = DateTime.Now;
-                
                 // 在后台线程获取应用列表
                 _installedApps = await Task.Run(() => _appConfigService.GetInstalledApps());
                 
@@ -170,9 +161,6 @@ namespace EmojiTyping
                 
                 // 标记为已加载
                 _isAppsLoaded = true;
-                
-                var endTime = DateTime.Now;
-                var loadTime = (endTime - startTime).TotalMilliseconds;
                 
                 // 清空搜索框
                 if (AppSearchBox != null)
