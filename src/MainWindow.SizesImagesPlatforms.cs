@@ -670,7 +670,7 @@ public partial class MainWindow : Window
                 }
             }
 
-            // 🎯 核心优化：将复杂的逻辑全部放到后台线程
+            // 🎯 将复杂的逻辑全部放到后台线程
             var resultItems = await Task.Run(() =>
             {
                 var processedList = new List<PlatformEmojiLinePreview>();

@@ -126,7 +126,7 @@ namespace EmojiTyping
                             PhysicsPileManager.Instance.QuickClear();
                         }
                         
-                        // --- 核心优化：异步预加载当前策略的所有 GIF (缝线) ---
+                        // 异步预加载当前策略的所有 GIF (缝线)
                         var items = await Task.Run(() => _strategyService.GetStrategyEmojiItems(strategy));
                         if (items != null && items.Count > 0) {
                             // Awaited here, unlike the edit-panel button path, so the success
@@ -237,7 +237,7 @@ namespace EmojiTyping
             // 【关键】在所有操作之前设置标志位，确保相关的事件处理程序能够忽略
             _isLoadingStrategy = true;
 
-            // 【关键优化】将 UI 更新操作延迟到下一帧，让左侧列表的“点击波纹”先渲染完成
+            // 将 UI 更新操作延迟到下一帧，让左侧列表的“点击波纹”先渲染完成
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // 更新选中状态
@@ -330,7 +330,7 @@ namespace EmojiTyping
                 StrategyNameTextBox.TextChanged += StrategyInput_Changed;
                 StrategyIconTextBox.TextChanged += StrategyIconTextBox_TextChanged;
 
-                // 【核心修复】强制接管主循环，推迟复选框设置，避开布局未挂载时的联动
+                // 强制接管主循环，推迟复选框设置，避开布局未挂载时的联动
                 _isLoadingStrategy = true;
                 // 加载并设置渲染特效选中状态
                 if (!string.IsNullOrEmpty(strategy.RenderStyleId))
@@ -354,7 +354,7 @@ namespace EmojiTyping
                 _isLoadingStrategy = false;
             }), System.Windows.Threading.DispatcherPriority.Loaded); // 提高优先级，让刷新在布局挂载后进行
 
-            // 【终极呼吸保护】：彻底推迟预览触发与图片素材联动，直到面板挂载动画开始让出主线程！
+            // 彻底推迟预览触发与图片素材联动，直到面板挂载动画开始让出主线程！
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // Clearing the loading flag here lets the effect-card selection and render-style
@@ -591,7 +591,7 @@ namespace EmojiTyping
                     EmojiTyping.Core.Effects.PhysicsPileManager.Instance.QuickClear();
                 }
                 
-                // --- 核心优化：立即触发慢动作异步预加载本轮全部 GIF 装配 ---
+                // 立即触发慢动作异步预加载本轮全部 GIF 装配
                 var items = _strategyService.GetStrategyEmojiItems(_editingStrategy);
                 if (items != null && items.Count > 0)
                 {
