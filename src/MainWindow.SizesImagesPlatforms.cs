@@ -157,10 +157,10 @@ public partial class MainWindow : Window
             UpdateSizePreview(content, size, isText);
 
             // 查找滑块的 Thumb 位置
-            var thumb = FindVisualChild<System.Windows.Controls.Primitives.Track>(slider);
-            if (thumb != null && thumb.Thumb != null)
+            var track = FindVisualChild<System.Windows.Controls.Primitives.Track>(slider);
+            if (track != null && track.Thumb != null)
             {
-                _sizePreviewPopup.PlacementTarget = thumb.Thumb;
+                _sizePreviewPopup.PlacementTarget = track.Thumb;
             }
             else
             {

@@ -450,11 +450,11 @@ namespace EmojiTyping
                 var centerX = (previewWidth - PREVIEW_EMOJI_SIZE) / 2;
 
                 // Y位置：距离底部10px
-                var secondShotY = previewHeight - PREVIEW_EMOJI_SIZE - 10;
+                var launchY = previewHeight - PREVIEW_EMOJI_SIZE - 10;
 
                 // 设置发射位置为底部水平居中
                 Canvas.SetLeft(emojiText, centerX);
-                Canvas.SetTop(emojiText, secondShotY);
+                Canvas.SetTop(emojiText, launchY);
                 _previewCanvas.Children.Add(emojiText);
 
                 _previewEmojiTexts.Add(emojiText);

@@ -349,12 +349,12 @@ namespace EmojiTyping.UI.Controls
             {
                 // The item's row top and bottom are used; the grid only scrolls vertically here.
                 // Row 5 with 96-high items spans 480 to 576.
-                double targetRow = (index / _itemsPerRow) * _itemHeight;
-                double targetBottom = targetRow + _itemHeight;
+                double targetTop = (index / _itemsPerRow) * _itemHeight;
+                double targetBottom = targetTop + _itemHeight;
 
-                if (targetRow < _offset.Y)
+                if (targetTop < _offset.Y)
                 {
-                    SetVerticalOffset(targetRow);
+                    SetVerticalOffset(targetTop);
                 }
                 else if (targetBottom > _offset.Y + _viewport.Height)
                 {
