@@ -1,4 +1,5 @@
 using Emoji.Wpf;
+using EmojiTyping.Core.Constants;
 using Microsoft.Win32;
 using System;
 using System.Collections.Concurrent;
@@ -335,13 +336,13 @@ namespace EmojiTyping
                     var fishImg = new System.Windows.Controls.Image
                     {
                         Source = mokugyoFishImage,
-                        Width = 120,
-                        Height = 120,
+                        Width = AnimationConstants.MUGYO_SIZE,
+                        Height = AnimationConstants.MUGYO_SIZE,
                         Stretch = Stretch.Uniform
                     };
 
-                    Canvas.SetLeft(fishImg, (_previewCanvas!.Width - 120) / 2);
-                    Canvas.SetTop(fishImg, (_previewCanvas.Height - 120) / 2);
+                    Canvas.SetLeft(fishImg, (_previewCanvas!.Width - AnimationConstants.MUGYO_SIZE) / 2);
+                    Canvas.SetTop(fishImg, (_previewCanvas.Height - AnimationConstants.MUGYO_SIZE) / 2);
                     _previewCanvas.Children.Add(fishImg);
                 }
                 else
@@ -374,13 +375,13 @@ namespace EmojiTyping
                     var hammerImg = new System.Windows.Controls.Image
                     {
                         Source = mokugyoHammerImage,
-                        Width = 40,
-                        Height = 120,
+                        Width = AnimationConstants.MALLET_WIDTH,
+                        Height = AnimationConstants.MALLET_HEIGHT,
                         Stretch = Stretch.Uniform
                     };
 
-                    Canvas.SetLeft(hammerImg, (_previewCanvas!.Width + 120) / 2 - 20);
-                    Canvas.SetTop(hammerImg, (_previewCanvas.Height - 120) / 2 - 30);
+                    Canvas.SetLeft(hammerImg, (_previewCanvas!.Width + AnimationConstants.MUGYO_SIZE) / 2 - 20);
+                    Canvas.SetTop(hammerImg, (_previewCanvas.Height - AnimationConstants.MUGYO_SIZE) / 2 - 30);
                     _previewCanvas.Children.Add(hammerImg);
                 }
                 else
@@ -416,7 +417,7 @@ namespace EmojiTyping
                 Canvas.SetLeft(plusText, _previewCanvas.Width / 2 - PREVIEW_SHADOW_BLUR);
                 // The vertical position assumes the 120 pixel image height even in the emoji
                 // fallback, placing "+1" 25 pixels above where the image's top edge would be.
-                Canvas.SetTop(plusText, (_previewCanvas.Height - 120) / 2 - 25);
+                Canvas.SetTop(plusText, (_previewCanvas.Height - AnimationConstants.MUGYO_SIZE) / 2 - 25);
                 _previewCanvas.Children.Add(plusText);
             }
             catch (Exception)
