@@ -434,7 +434,6 @@ public partial class EmojiEffect
         var fadeAnim = new DoubleAnimationUsingKeyFrames();
 
         // 开始时大小为零且透明
-        double totalDelay = 0;
         scaleAnimX.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0))));
         scaleAnimY.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0))));
         fadeAnim.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0))));
@@ -444,7 +443,7 @@ public partial class EmojiEffect
         scaleAnimY.KeyFrames.Add(new EasingDoubleKeyFrame(1.2, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(sparkleInterval * 0.3))));
         fadeAnim.KeyFrames.Add(new EasingDoubleKeyFrame(1.0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(sparkleInterval * 0.3))));
         
-        totalDelay = sparkleInterval * 0.3;
+        double totalDelay = sparkleInterval * 0.3;
         
         // 添加多次闪烁效果，每次略有不同
         for (int i = 0; i < numSparkles; i++)

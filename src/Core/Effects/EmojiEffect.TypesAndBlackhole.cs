@@ -158,12 +158,11 @@ namespace EmojiTyping.Core.Effects
             
             // 计算从弹出点指向黑洞的方向角
             double impactX = localTargetX - popX;
-            double catapultDx = impactX;
             double impactY = localTargetY - popY;
             // This is the flight direction from the pop point to the target, in degrees, plus 90.
             // The extra 90 turns the emoji's vertical axis to follow the line of flight. For
             // example, a target straight up gives Atan2(-1, 0) = -90°, which becomes 0°.
-            double catapultAngle = (Math.Atan2(impactY - 0, catapultDx) * 180 / Math.PI) + 90;
+            double catapultAngle = (Math.Atan2(impactY, impactX) * 180 / Math.PI) + 90;
             
             // 1. 基础变换容器
             // Transform 0: 按飞行方向的反向旋转

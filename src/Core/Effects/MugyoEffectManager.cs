@@ -959,7 +959,7 @@ namespace EmojiTyping.Core.Effects
         private FrameworkElement CreateEffectElement(EmojiEffect effect)
         {
             var style = effect.RenderStyle;
-            FrameworkElement result = null;
+            FrameworkElement result;
             var mugyoStrategy = _strategyService?.GetActiveStrategy();
             // Ranges come from the active strategy, with defaults of 16–32 for text and 32–80 for
             // images.
@@ -1118,7 +1118,7 @@ namespace EmojiTyping.Core.Effects
             // has.
             foreach (var child in children)
             {
-                FrameworkElement childElement = null;
+                FrameworkElement childElement;
                 
                 if (child.Type == EmojiItemType.Image)
                 {

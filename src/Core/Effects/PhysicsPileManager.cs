@@ -273,9 +273,9 @@ namespace EmojiTyping.Core.Effects
             if (_topWallBody != null) _world!.Remove(_topWallBody);
             
             // 转换为物理米
-            var screenWidthMeters = (float)(_screenWidth / (double)PIXELS_PER_METER);
-            var screenHeightMeters = (float)(_screenHeight / (double)PIXELS_PER_METER);
-            var groundYMeters = (float)(_groundY / (double)PIXELS_PER_METER);
+            var screenWidthMeters = (float)(_screenWidth / PIXELS_PER_METER);
+            var screenHeightMeters = (float)(_screenHeight / PIXELS_PER_METER);
+            var groundYMeters = (float)(_groundY / PIXELS_PER_METER);
             
             // 创建地面（静态刚体）- 增加厚度确保不会被撞穿
             _groundBody = _world!.CreateRectangle(
