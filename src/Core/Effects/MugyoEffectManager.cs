@@ -264,7 +264,7 @@ namespace EmojiTyping.Core.Effects
                     _mugyoBitmap.UriSource = new Uri(mugyoPath, UriKind.Absolute);
                     // OnLoad decodes the whole file during EndInit and releases the file handle.
                     _mugyoBitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    // 优化：使用固定的 120×120 显示尺寸
+                    // 使用固定的 120×120 显示尺寸
                     // 解码为高清尺寸（240像素）以保证清晰度
                     _mugyoBitmap.DecodePixelWidth = 240;
                     _mugyoBitmap.EndInit();
@@ -279,7 +279,7 @@ namespace EmojiTyping.Core.Effects
                     _malletBitmap.BeginInit();
                     _malletBitmap.UriSource = new Uri(malletPath, UriKind.Absolute);
                     _malletBitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    // 优化：使用高清解码以保证清晰度
+                    // 使用高清解码以保证清晰度
                     _malletBitmap.DecodePixelHeight = 240;
                     _malletBitmap.EndInit();
                     _malletBitmap.Freeze();

@@ -16,7 +16,7 @@ namespace EmojiTyping.Core.Effects
     /// <summary>
     /// 基于Aether.Physics2D的物理效果管理器
     /// 
-    /// 核心修复：添加 physicsLock 线程锁，解决飘浮 Bug
+    /// 添加 physicsLock 线程锁，解决飘浮 Bug
     /// 原因：Aether.Physics2D 的 World 不是线程安全的，PhysicsUpdate（后台线程）与 AddEmoji（UI 线程）并发访问时会导致数据竞争和状态损坏
     /// </summary>
     public class PhysicsPileManager
@@ -592,7 +592,7 @@ namespace EmojiTyping.Core.Effects
         #region 物理世界循环
         
         /// <summary>
-        /// 物理世界更新方法（使用 physicsLock 保护，修复飘浮 Bug）
+        /// 物理世界更新方法（使用 physicsLock 保护）
         /// </summary>
         private void PhysicsUpdate(object? state)
         {
@@ -818,7 +818,7 @@ namespace EmojiTyping.Core.Effects
                     {
                         From = emoji.Element.Opacity,
                         To = 0,
-                        Duration = TimeSpan.FromMilliseconds(200), // 缩短为 200ms
+                        Duration = TimeSpan.FromMilliseconds(200),
                         EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseIn }
                     };
 
