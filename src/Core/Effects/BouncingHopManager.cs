@@ -722,14 +722,14 @@ namespace EmojiTyping.Core.Effects
             var storyboard = new Animation.Storyboard();
 
             // 横向缩放恢复
-            var fadeIn = new Animation.DoubleAnimation
+            var scaleUpX = new Animation.DoubleAnimation
             {
                 To = 1,
                 Duration = TimeSpan.FromSeconds(hopDuration * 0.3),
                 EasingFunction = new Animation.CubicEase { EasingMode = Animation.EasingMode.EaseOut }
             };
-            Media.Animation.Storyboard.SetTarget(fadeIn, _mainElement);
-            Media.Animation.Storyboard.SetTargetProperty(fadeIn,
+            Media.Animation.Storyboard.SetTarget(scaleUpX, _mainElement);
+            Media.Animation.Storyboard.SetTargetProperty(scaleUpX,
                 new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(ScaleTransform.ScaleX)"));
 
             // 纵向缩放恢复
@@ -810,7 +810,7 @@ namespace EmojiTyping.Core.Effects
             Media.Animation.Storyboard.SetTargetProperty(rotateAnim,
                 new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[1].(RotateTransform.Angle)"));
 
-            storyboard.Children.Add(fadeIn);
+            storyboard.Children.Add(scaleUpX);
             storyboard.Children.Add(scaleUp);
             storyboard.Children.Add(opacityIn);
             storyboard.Children.Add(moveX);
@@ -1096,7 +1096,7 @@ namespace EmojiTyping.Core.Effects
 
                 // 拖尾垂直移动（关键：添加 Y 轴移动动画）
                 // 拖尾最高点：起点与终点中较高者再向上偏移
-                double startTrailY = Math.Min(startTop, targetTrailY) - trailYOffset;
+                double trailPeakY = Math.Min(startTop, targetTrailY) - trailYOffset;
 
                 // 使用 DoubleAnimationUsingKeyFrames 创建平滑的 Y 轴过渡
                 var trailMoveY = new Animation.DoubleAnimationUsingKeyFrames();
@@ -1105,7 +1105,7 @@ namespace EmojiTyping.Core.Effects
                     Animation.KeyTime.FromPercent(0)
                 ));
                 trailMoveY.KeyFrames.Add(new Animation.EasingDoubleKeyFrame(
-                    startTrailY,
+                    trailPeakY,
                     Animation.KeyTime.FromPercent(HOP_DURATION),
                     new Animation.CubicEase { EasingMode = Animation.EasingMode.EaseOut }
                 ));

@@ -242,8 +242,8 @@ namespace EmojiTyping.Core.Helpers
             var bounds = svg.Picture.CullRect;
             
             int targetSize = 128;
-            using var info = new SKBitmap(targetSize, targetSize, false);
-            using var canvas = new SKCanvas(info);
+            using var skBitmap = new SKBitmap(targetSize, targetSize, false);
+            using var canvas = new SKCanvas(skBitmap);
             canvas.Clear(SKColors.Transparent);
             
             // Uniform scale so the drawing fits: a 256×128 picture gets min(0.5, 1.0) = 0.5. A
@@ -256,7 +256,7 @@ namespace EmojiTyping.Core.Helpers
 
             canvas.DrawPicture(svg.Picture);
             
-            using var image = SKImage.FromBitmap(info);
+            using var image = SKImage.FromBitmap(skBitmap);
             // PNG is lossless, so the quality value has no visible effect.
             using var data = image.Encode(SKEncodedImageFormat.Png, 80);
             using var stream = new MemoryStream();
@@ -548,8 +548,8 @@ namespace EmojiTyping.Core.Helpers
             {
                 if (picture == null) return null;
 
-                using var info = new SKBitmap(width, height, false);
-                using var canvas = new SKCanvas(info);
+                using var skBitmap = new SKBitmap(width, height, false);
+                using var canvas = new SKCanvas(skBitmap);
                 
                 canvas.Clear(SKColors.Transparent);
                 
@@ -580,7 +580,7 @@ namespace EmojiTyping.Core.Helpers
                 // Flush so every drawing command reaches the bitmap before it is snapshotted.
                 canvas.Flush();
                 
-                using var image = SKImage.FromBitmap(info);
+                using var image = SKImage.FromBitmap(skBitmap);
                 using var data = image.Encode(SKEncodedImageFormat.Png, 100);
                 using var stream = new MemoryStream();
                 data.SaveTo(stream);
