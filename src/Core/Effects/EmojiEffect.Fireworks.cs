@@ -198,7 +198,7 @@ public partial class EmojiEffect
             // Cooldown is shared across all effects through _lastBurstTime, so typing many emojis
             // quickly yields at most one burst per second; skipped ticks do not update the
             // timestamp.
-            if ((now - _lastBurstTime).TotalMilliseconds < 1000)
+            if ((now - _lastBurstTime).TotalMilliseconds < BURST_COOLDOWN_MS)
             {
                 // Too soon since last burst - skip this one
                 return;

@@ -403,7 +403,7 @@ namespace EmojiTyping.Core.Effects
                         emojiBody = _world!.CreateRectangle(
                             wMeters,
                             hMeters,
-                            1f,
+                            EMOJI_DENSITY,
                             new Vector2(startXMeters, startYMeters),
                             0f,
                             BodyType.Dynamic);
@@ -411,7 +411,7 @@ namespace EmojiTyping.Core.Effects
                         // 设置材质属性 - 增加摩擦让 emoji 更稳定地堆积
                         foreach (var fixture in emojiBody.FixtureList)
                         {
-                            fixture.Friction = 0.5f;      // 摩擦 0.5，减少滑动
+                            fixture.Friction = EMOJI_FRICTION;      // 摩擦 0.5，减少滑动
                             fixture.Restitution = EMOJI_RESTITUTION;
                         }
 
