@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using WpfAnimatedGif;
 using System.Security.Cryptography;
 using Emoji.Wpf;
+using EmojiTyping.Core.Constants;
 
 namespace EmojiTyping.Core.Effects
 {
@@ -159,17 +160,17 @@ namespace EmojiTyping.Core.Effects
             // The key times are Duration in seconds times 300 ms steps. For Duration 2 they are
             // 600, 1200, 1800 and 2400 ms. This method has no fallback for a Duration of zero or
             // less, unlike the firework.
-            scaleAnimationY.KeyFrames.Add(new LinearDoubleKeyFrame(1.3, TimeSpan.FromMilliseconds((long)(Duration * 300))));
+            scaleAnimationY.KeyFrames.Add(new LinearDoubleKeyFrame(AnimationConstants.HEARTBEAT_SCALE_MAX, TimeSpan.FromMilliseconds((long)(Duration * 300))));
             scaleAnimationY.KeyFrames.Add(new LinearDoubleKeyFrame(1.0, TimeSpan.FromMilliseconds((long)(Duration * 600))));
-            scaleAnimationY.KeyFrames.Add(new LinearDoubleKeyFrame(1.3, TimeSpan.FromMilliseconds((long)(Duration * 900))));
+            scaleAnimationY.KeyFrames.Add(new LinearDoubleKeyFrame(AnimationConstants.HEARTBEAT_SCALE_MAX, TimeSpan.FromMilliseconds((long)(Duration * 900))));
             scaleAnimationY.KeyFrames.Add(new LinearDoubleKeyFrame(1.0, TimeSpan.FromMilliseconds((long)(Duration * 1200))));
 
             // 缩放动画 - X轴
             var scaleAnimationX = new DoubleAnimationUsingKeyFrames();
             scaleAnimationX.KeyFrames.Add(new LinearDoubleKeyFrame(1.0, TimeSpan.FromMilliseconds(0)));
-            scaleAnimationX.KeyFrames.Add(new LinearDoubleKeyFrame(1.3, TimeSpan.FromMilliseconds((long)(Duration * 300))));
+            scaleAnimationX.KeyFrames.Add(new LinearDoubleKeyFrame(AnimationConstants.HEARTBEAT_SCALE_MAX, TimeSpan.FromMilliseconds((long)(Duration * 300))));
             scaleAnimationX.KeyFrames.Add(new LinearDoubleKeyFrame(1.0, TimeSpan.FromMilliseconds((long)(Duration * 600))));
-            scaleAnimationX.KeyFrames.Add(new LinearDoubleKeyFrame(1.3, TimeSpan.FromMilliseconds((long)(Duration * 900))));
+            scaleAnimationX.KeyFrames.Add(new LinearDoubleKeyFrame(AnimationConstants.HEARTBEAT_SCALE_MAX, TimeSpan.FromMilliseconds((long)(Duration * 900))));
             scaleAnimationX.KeyFrames.Add(new LinearDoubleKeyFrame(1.0, TimeSpan.FromMilliseconds((long)(Duration * 1200))));
 
             Storyboard.SetTarget(scaleAnimationY, target);
@@ -185,7 +186,7 @@ namespace EmojiTyping.Core.Effects
             floatAnimation.KeyFrames.Add(new LinearDoubleKeyFrame(-20, TimeSpan.FromMilliseconds((long)(Duration * 300))));
             floatAnimation.KeyFrames.Add(new LinearDoubleKeyFrame(-40, TimeSpan.FromMilliseconds((long)(Duration * 600))));
             floatAnimation.KeyFrames.Add(new LinearDoubleKeyFrame(-60, TimeSpan.FromMilliseconds((long)(Duration * 900))));
-            floatAnimation.KeyFrames.Add(new LinearDoubleKeyFrame(-100, TimeSpan.FromMilliseconds((long)(Duration * 1200))));
+            floatAnimation.KeyFrames.Add(new LinearDoubleKeyFrame(AnimationConstants.HEARTBEAT_MOVE_DISTANCE, TimeSpan.FromMilliseconds((long)(Duration * 1200))));
 
             Storyboard.SetTarget(floatAnimation, target);
             Storyboard.SetTargetProperty(floatAnimation,
@@ -229,14 +230,14 @@ namespace EmojiTyping.Core.Effects
             bounceAnimation.KeyFrames.Add(new EasingDoubleKeyFrame(
                 0, TimeSpan.FromMilliseconds(0)));
             bounceAnimation.KeyFrames.Add(new EasingDoubleKeyFrame(
-                -40,
+                AnimationConstants.BOUNCE_MOVE_1,
                 TimeSpan.FromMilliseconds((long)(Duration * 300)),
                 new BounceEase { Bounces = 2, EasingMode = EasingMode.EaseOut }));
             bounceAnimation.KeyFrames.Add(new EasingDoubleKeyFrame(
-                -80,
+                AnimationConstants.BOUNCE_MOVE_2,
                 TimeSpan.FromMilliseconds((long)(Duration * 700)),
                 new BounceEase { Bounces = 1, EasingMode = EasingMode.EaseOut }));
-            bounceAnimation.KeyFrames.Add(new LinearDoubleKeyFrame(-100, TimeSpan.FromMilliseconds((long)(Duration * 1000))));
+            bounceAnimation.KeyFrames.Add(new LinearDoubleKeyFrame(AnimationConstants.BOUNCE_MOVE_FINAL, TimeSpan.FromMilliseconds((long)(Duration * 1000))));
 
             Storyboard.SetTarget(bounceAnimation, target);
             Storyboard.SetTargetProperty(bounceAnimation,
@@ -246,7 +247,7 @@ namespace EmojiTyping.Core.Effects
             var scaleAnimation = new DoubleAnimation
             {
                 From = 1.0,
-                To = 1.1,
+                To = AnimationConstants.BOUNCE_SCALE_MAX,
                 Duration = TimeSpan.FromSeconds(Duration * 0.3),
                 AutoReverse = true,
                 RepeatBehavior = new RepeatBehavior(2)

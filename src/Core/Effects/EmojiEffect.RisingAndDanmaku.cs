@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using EmojiTyping.Core.Constants;
 
 namespace EmojiTyping.Core.Effects;
 
@@ -23,7 +24,7 @@ public partial class EmojiEffect
         var upAnimation = new DoubleAnimation
         {
             From = 0,
-            To = -130,
+            To = AnimationConstants.WAVE_MOVE_DISTANCE,
             Duration = TimeSpan.FromSeconds(Duration),
             EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
         };
@@ -34,7 +35,7 @@ public partial class EmojiEffect
         var horizontalAnimation = new DoubleAnimation
         {
             From = 0,
-            To = 40,
+            To = AnimationConstants.WAVE_SWING_RANGE,
             Duration = TimeSpan.FromSeconds(Duration * 0.4),
             AutoReverse = true,
             RepeatBehavior = new RepeatBehavior(2.5),
@@ -47,7 +48,7 @@ public partial class EmojiEffect
         var scaleAnimation = new DoubleAnimation
         {
             From = 1,
-            To = 1.05,
+            To = AnimationConstants.WAVE_SCALE_MAX,
             Duration = TimeSpan.FromSeconds(Duration * 0.5),
             AutoReverse = true,
             EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut }
@@ -84,7 +85,7 @@ public partial class EmojiEffect
         var upAnimation = new DoubleAnimation
         {
             From = 0,
-            To = -120,
+            To = AnimationConstants.FADE_MOVE_DISTANCE,
             Duration = TimeSpan.FromSeconds(Duration),
             EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
         };
@@ -117,7 +118,7 @@ public partial class EmojiEffect
         var scaleXAnimation = new DoubleAnimation
         {
             From = 0,
-            To = 1.8,
+            To = AnimationConstants.ZOOM_SCALE_MAX,
             Duration = TimeSpan.FromSeconds(Duration * 0.382),
             EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.5 }
         };
@@ -125,7 +126,7 @@ public partial class EmojiEffect
         var scaleYAnimation = new DoubleAnimation
           {
             From = 0,
-            To = 1.8,
+            To = AnimationConstants.ZOOM_SCALE_MAX,
             Duration = TimeSpan.FromSeconds(Duration * 0.382),
             EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.5 }
         };
@@ -139,7 +140,7 @@ public partial class EmojiEffect
         var upAnimation = new DoubleAnimation
         {
             From = 0,
-            To = -80,
+            To = AnimationConstants.ZOOM_MOVE_DISTANCE,
             Duration = TimeSpan.FromSeconds(Duration)
         };
         Storyboard.SetTarget(upAnimation, target);
@@ -171,7 +172,7 @@ public partial class EmojiEffect
         target.RenderTransformOrigin = new Point(0.5, 0.5);
 
         // 侧滑入场动画
-        double slideDirection = Random.Next(0, 2) == 0 ? -80 : 80;
+        double slideDirection = Random.Next(0, 2) == 0 ? -AnimationConstants.SLIDE_START_X : AnimationConstants.SLIDE_START_X;
         var slideInAnimation = new DoubleAnimation
         {
             From = slideDirection,
@@ -186,7 +187,7 @@ public partial class EmojiEffect
         var upAnimation = new DoubleAnimation
         {
             From = 0,
-            To = -100,
+            To = AnimationConstants.SLIDE_MOVE_DISTANCE,
             BeginTime = TimeSpan.FromSeconds(Duration * 0.2),
             Duration = TimeSpan.FromSeconds(Duration * 0.8),
             EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }

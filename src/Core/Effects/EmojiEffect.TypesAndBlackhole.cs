@@ -8,6 +8,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using EmojiTyping.Core.Services;
 using EmojiTyping.Core.Helpers;
+using EmojiTyping.Core.Constants;
 
 namespace EmojiTyping.Core.Effects
 {
@@ -149,7 +150,7 @@ namespace EmojiTyping.Core.Effects
             double anglePop = Random.NextDouble() * Math.PI * 2;
             // The pop distance ranges from 96 up to just under 224 pixels, because Next(80) gives
             // 0 to 79 and the sum is scaled by 1.6.
-            double distPop = (60 + Random.Next(80)) * 1.6; // 提升弹射初始高度与外围偏移，拉开落点距离
+            double distPop = (AnimationConstants.BLACKHOLE_POP_MIN + Random.Next(80)) * 1.6; // 提升弹射初始高度与外围偏移，拉开落点距离
             double popX = Math.Cos(anglePop) * distPop;
             double popY = Math.Sin(anglePop) * distPop;
             

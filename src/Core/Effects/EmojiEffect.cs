@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using EmojiTyping.Models;
+using EmojiTyping.Core.Constants;
 
 namespace EmojiTyping.Core.Effects
 {
@@ -136,7 +137,7 @@ namespace EmojiTyping.Core.Effects
             var scaleAnimationX = new DoubleAnimation
             {
                 From = 0,
-                To = 1.5,
+                To = AnimationConstants.POP_SCALE_MAX,
                 Duration = TimeSpan.FromSeconds(Duration * 0.382),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
@@ -144,7 +145,7 @@ namespace EmojiTyping.Core.Effects
             var scaleAnimationY = new DoubleAnimation
             {
                 From = 0,
-                To = 1.5,
+                To = AnimationConstants.POP_SCALE_MAX,
                 Duration = TimeSpan.FromSeconds(Duration * 0.382),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
@@ -152,8 +153,8 @@ namespace EmojiTyping.Core.Effects
             // Key frame phase
             var scaleAnimationX2 = new DoubleAnimation
             {
-                From = 1.5,
-                To = 1.0,
+                From = AnimationConstants.POP_SCALE_MAX,
+                To = AnimationConstants.POP_SCALE_FINAL,
                 BeginTime = TimeSpan.FromSeconds(Duration * 0.382),
                 Duration = TimeSpan.FromSeconds(Duration * 0.618),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
@@ -161,8 +162,8 @@ namespace EmojiTyping.Core.Effects
 
             var scaleAnimationY2 = new DoubleAnimation
             {
-                From = 1.5,
-                To = 1.0,
+                From = AnimationConstants.POP_SCALE_MAX,
+                To = AnimationConstants.POP_SCALE_FINAL,
                 BeginTime = TimeSpan.FromSeconds(Duration * 0.382),
                 Duration = TimeSpan.FromSeconds(Duration * 0.618),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
@@ -185,7 +186,7 @@ namespace EmojiTyping.Core.Effects
             // Upward floating animation
             var translateAnimation = new DoubleAnimation
             {
-                To = -100,
+                To = AnimationConstants.POP_MOVE_DISTANCE,
                 Duration = TimeSpan.FromSeconds(Duration),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
@@ -229,7 +230,7 @@ namespace EmojiTyping.Core.Effects
             var moveUp = new DoubleAnimation
             {
                 From = 0,
-                To = -150,
+                To = AnimationConstants.FLOAT_MOVE_DISTANCE,
                 Duration = TimeSpan.FromSeconds(Duration),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
@@ -240,10 +241,10 @@ namespace EmojiTyping.Core.Effects
             var horizontalMove = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromSeconds(Duration) };
 
             // Use sine wave for natural swaying with varying amplitude
-            int waves = 2 + Random.Next(2); // Random number of waves
+            int waves = AnimationConstants.FLOAT_SWINGS_MIN + Random.Next(2); // Random number of waves
             // The amplitude is 25 to 39 units, and the (1 - progress * 0.5) factor below shrinks
             // it to half by the last frame.
-            double baseAmplitude = 25 + Random.Next(15); // Random base amplitude
+            double baseAmplitude = AnimationConstants.FLOAT_SWING_MIN + Random.Next(15); // Random base amplitude
 
             for (int i = 0; i <= waves * 2; i++)
             {
@@ -261,7 +262,7 @@ namespace EmojiTyping.Core.Effects
             var rotation = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromSeconds(Duration) };
             // The rotation amplitude is 15 to 24 degrees. It reuses the same wave count, so the
             // rotation key frames line up in time with the horizontal ones.
-            double rotationAmplitude = 15 + Random.Next(10);
+            double rotationAmplitude = AnimationConstants.FLOAT_ROTATE_MIN + Random.Next(10);
             for (int i = 0; i <= waves * 2; i++)
             {
                 double progress = i / (double)(waves * 2);
@@ -305,7 +306,7 @@ namespace EmojiTyping.Core.Effects
             var scaleAnimationX = new DoubleAnimation
             {
                 From = 0,
-                To = 1.5,
+                To = AnimationConstants.SPIRAL_SCALE_MAX,
                 Duration = TimeSpan.FromSeconds(Duration * 0.618),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 1 }
             };
@@ -313,7 +314,7 @@ namespace EmojiTyping.Core.Effects
             var scaleAnimationY = new DoubleAnimation
             {
                 From = 0,
-                To = 1.5,
+                To = AnimationConstants.SPIRAL_SCALE_MAX,
                 Duration = TimeSpan.FromSeconds(Duration * 0.618),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 1 }
             };
@@ -335,7 +336,7 @@ namespace EmojiTyping.Core.Effects
 
             var translateXAnimation = new DoubleAnimation
             {
-                To = -150,
+                To = AnimationConstants.SPIRAL_MOVE_DISTANCE,
                 Duration = TimeSpan.FromSeconds(Duration * 0.618),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 1 }
             };
@@ -345,7 +346,7 @@ namespace EmojiTyping.Core.Effects
             // Enhanced rotation effect
             var rotateAnimation = new DoubleAnimation
             {
-                To = 720,  // Two full rotations
+                To = AnimationConstants.SPIRAL_ROTATE_DEGREES,  // Two full rotations
                 Duration = TimeSpan.FromSeconds(Duration * 0.618),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 1 }
             };
