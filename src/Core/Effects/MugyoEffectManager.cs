@@ -10,6 +10,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using EmojiTyping.Core.Services;
+using EmojiTyping.Core.Constants;
 using EmojiTyping.Models;
 using Emoji.Wpf;
 using Image = System.Windows.Controls.Image;
@@ -136,7 +137,7 @@ namespace EmojiTyping.Core.Effects
             // Stop then Start restarts the countdown.
             _disappearTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(3)
+                Interval = TimeSpan.FromSeconds(AnimationConstants.DISAPPEAR_TIMEOUT)
             };
             _disappearTimer.Tick += OnDisappearTimeout;
         }
@@ -376,8 +377,8 @@ namespace EmojiTyping.Core.Effects
             _mugyoImage = new Image
             {
                 Source = _mugyoBitmap,
-                Width = 120,
-                Height = 120,
+                Width = AnimationConstants.MUGYO_SIZE,
+                Height = AnimationConstants.MUGYO_SIZE,
                 Stretch = Stretch.Uniform,
                 RenderTransformOrigin = new Point(0.5, 1.0),
                 // 防止模糊参数
@@ -406,7 +407,7 @@ namespace EmojiTyping.Core.Effects
             // The fish sits above the click, leaving room for the count rows below it. With Y =
             // 500 and 3 rows: top = 500 − 120 − 10 − 60 = 310. The rows then start at 310 + 125 =
             // 435 and end near 495, just above the click.
-            double mugyoTop = screenPosition.Y - 120 - 10 - totalCountHeight;
+            double mugyoTop = screenPosition.Y - AnimationConstants.MUGYO_SIZE - 10 - totalCountHeight;
 
             Canvas.SetLeft(_mugyoImage, left);
             Canvas.SetTop(_mugyoImage, mugyoTop);
@@ -449,7 +450,7 @@ namespace EmojiTyping.Core.Effects
             Storyboard storyboard = new Storyboard();
 
             // 木鱼 ScaleTransform X 动画
-            var scaleXAnimation = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.3))
+            var scaleXAnimation = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(AnimationConstants.APPEAR_DURATION))
             {
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }
             };
@@ -458,7 +459,7 @@ namespace EmojiTyping.Core.Effects
             storyboard.Children.Add(scaleXAnimation);
 
             // 木鱼 ScaleTransform Y 动画
-            var scaleYAnimation = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.3))
+            var scaleYAnimation = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(AnimationConstants.APPEAR_DURATION))
             {
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }
             };
@@ -467,7 +468,7 @@ namespace EmojiTyping.Core.Effects
             storyboard.Children.Add(scaleYAnimation);
 
             // 计数 ScaleTransform X 动画
-            var countScaleXAnimation = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.3))
+            var countScaleXAnimation = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(AnimationConstants.APPEAR_DURATION))
             {
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }
             };
@@ -476,7 +477,7 @@ namespace EmojiTyping.Core.Effects
             storyboard.Children.Add(countScaleXAnimation);
 
             // 计数 ScaleTransform Y 动画
-            var countScaleYAnimation = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.3))
+            var countScaleYAnimation = new DoubleAnimation(0, 1, TimeSpan.FromSeconds(AnimationConstants.APPEAR_DURATION))
             {
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }
             };
@@ -639,7 +640,7 @@ namespace EmojiTyping.Core.Effects
                 _currentPosition.X - (_countContainer.DesiredSize.Width / 2));
 
             // 垂直位置 - 紧贴木鱼图片下方
-            Canvas.SetTop(_countContainer, mugyoTop + 120 + 5);
+            Canvas.SetTop(_countContainer, mugyoTop + AnimationConstants.MUGYO_SIZE + 5);
         }
 
         /// <summary>
@@ -667,8 +668,8 @@ namespace EmojiTyping.Core.Effects
             var mallet = new Image
             {
                 Source = _malletBitmap,
-                Width = 40,
-                Height = 120,  // 固定高度120
+                Width = AnimationConstants.MALLET_WIDTH,
+                Height = AnimationConstants.MALLET_HEIGHT,  // 固定高度120
                 Stretch = Stretch.Uniform,
                 RenderTransformOrigin = new Point(0.5, 0.75),
                 // 防止模糊参数
@@ -697,7 +698,7 @@ namespace EmojiTyping.Core.Effects
             var transformGroup = new TransformGroup();
             // −30° is the rest angle. Every rotation animation targets Children[0], so the order
             // inside this group must not change.
-            transformGroup.Children.Add(new RotateTransform(-30));  // 旋转动画操作此变换
+            transformGroup.Children.Add(new RotateTransform(AnimationConstants.MALLET_START_ANGLE));  // 旋转动画操作此变换
             transformGroup.Children.Add(new TranslateTransform(0, 0));  // 预留变换空间
             mallet.RenderTransform = transformGroup;
 
@@ -731,9 +732,9 @@ namespace EmojiTyping.Core.Effects
             // 第一段旋转（0~0.15s）
             var palmstrikeAnimation = new DoubleAnimation
             {
-                From = -30,
-                To = -100,
-                Duration = TimeSpan.FromSeconds(0.15),
+                From = AnimationConstants.MALLET_START_ANGLE,
+                To = AnimationConstants.MALLET_HIT_ANGLE,
+                Duration = TimeSpan.FromSeconds(AnimationConstants.MALLET_SWING_DURATION),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
             };
             Storyboard.SetTarget(palmstrikeAnimation, mallet);
@@ -743,10 +744,10 @@ namespace EmojiTyping.Core.Effects
             // 第二段旋转（0.15~0.21s）
             var palmSwingAnimation = new DoubleAnimation
             {
-                From = -100,
-                To = -8,
-                Duration = TimeSpan.FromSeconds(0.06),
-                BeginTime = TimeSpan.FromSeconds(0.15),
+                From = AnimationConstants.MALLET_HIT_ANGLE,
+                To = AnimationConstants.MALLET_FOLLOW_ANGLE,
+                Duration = TimeSpan.FromSeconds(AnimationConstants.MALLET_FOLLOW_DURATION),
+                BeginTime = TimeSpan.FromSeconds(AnimationConstants.MALLET_SWING_DURATION),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
             Storyboard.SetTarget(palmSwingAnimation, mallet);
@@ -756,9 +757,9 @@ namespace EmojiTyping.Core.Effects
             // 回位动画（0.21~0.41s）
             var palmReturnAnimation = new DoubleAnimation
             {
-                From = -8,
-                To = -30,
-                Duration = TimeSpan.FromSeconds(0.2),
+                From = AnimationConstants.MALLET_FOLLOW_ANGLE,
+                To = AnimationConstants.MALLET_LIFT_ANGLE,
+                Duration = TimeSpan.FromSeconds(AnimationConstants.MALLET_LIFT_DURATION),
                 BeginTime = TimeSpan.FromSeconds(0.21),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }
             };
@@ -817,7 +818,7 @@ namespace EmojiTyping.Core.Effects
             // 击打计时器
             DispatcherTimer hitTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(0.15)  // 0.15s（木槌击打时刻）
+                Interval = TimeSpan.FromSeconds(AnimationConstants.MALLET_SWING_DURATION)  // 0.15s（木槌击打时刻）
             };
             hitTimer.Tick += (s, e) =>
             {
@@ -924,7 +925,7 @@ namespace EmojiTyping.Core.Effects
             storyboard.Children.Add(returnScaleY);
             
             // 上飘动画：从0到-40px
-            var jumpUpAnimation = new DoubleAnimation(0, -40, TimeSpan.FromSeconds(1.0))
+            var jumpUpAnimation = new DoubleAnimation(0, -40, TimeSpan.FromSeconds(AnimationConstants.FLOAT_TEXT_DURATION))
             {
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }  // 减速效果
             };
@@ -1281,8 +1282,8 @@ namespace EmojiTyping.Core.Effects
             var shrinkXAnimation = new DoubleAnimation
             {
                 From = fromScaleX,
-                To = 0.92,
-                Duration = TimeSpan.FromSeconds(0.08),
+                To = AnimationConstants.SHRINK_SCALE,
+                Duration = TimeSpan.FromSeconds(AnimationConstants.SHRINK_DURATION),
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
             };
             Storyboard.SetTarget(shrinkXAnimation, _mugyoImage);
@@ -1292,8 +1293,8 @@ namespace EmojiTyping.Core.Effects
             var shrinkYAnimation = new DoubleAnimation
             {
                 From = fromScaleY,
-                To = 0.92,
-                Duration = TimeSpan.FromSeconds(0.08),
+                To = AnimationConstants.SHRINK_SCALE,
+                Duration = TimeSpan.FromSeconds(AnimationConstants.SHRINK_DURATION),
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
             };
             Storyboard.SetTarget(shrinkYAnimation, _mugyoImage);
@@ -1328,9 +1329,9 @@ namespace EmojiTyping.Core.Effects
 
             var reboundXAnimation = new DoubleAnimation
             {
-                From = 0.92,
+                From = AnimationConstants.SHRINK_SCALE,
                 To = 1.0,
-                Duration = TimeSpan.FromSeconds(0.15),
+                Duration = TimeSpan.FromSeconds(AnimationConstants.REBOUND_DURATION),
                 EasingFunction = new ElasticEase
                 {
                     EasingMode = EasingMode.EaseOut,
@@ -1344,9 +1345,9 @@ namespace EmojiTyping.Core.Effects
 
             var reboundYAnimation = new DoubleAnimation
             {
-                From = 0.92,
+                From = AnimationConstants.SHRINK_SCALE,
                 To = 1.0,
-                Duration = TimeSpan.FromSeconds(0.15),
+                Duration = TimeSpan.FromSeconds(AnimationConstants.REBOUND_DURATION),
                 EasingFunction = new ElasticEase
                 {
                     EasingMode = EasingMode.EaseOut,
@@ -1421,7 +1422,7 @@ namespace EmojiTyping.Core.Effects
             {
                 From = 1,
                 To = 0,
-                Duration = TimeSpan.FromSeconds(0.3),
+                Duration = TimeSpan.FromSeconds(AnimationConstants.DISAPPEAR_DURATION),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseIn, Amplitude = 0.3 }
             };
             Storyboard.SetTarget(scaleXAnimation, _mugyoImage);
@@ -1432,7 +1433,7 @@ namespace EmojiTyping.Core.Effects
             {
                 From = 1,
                 To = 0,
-                Duration = TimeSpan.FromSeconds(0.3),
+                Duration = TimeSpan.FromSeconds(AnimationConstants.DISAPPEAR_DURATION),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseIn, Amplitude = 0.3 }
             };
             Storyboard.SetTarget(scaleYAnimation, _mugyoImage);
@@ -1446,7 +1447,7 @@ namespace EmojiTyping.Core.Effects
                 {
                     From = 1,
                     To = 0,
-                    Duration = TimeSpan.FromSeconds(0.3),
+                    Duration = TimeSpan.FromSeconds(AnimationConstants.DISAPPEAR_DURATION),
                     EasingFunction = new BackEase { EasingMode = EasingMode.EaseIn, Amplitude = 0.3 }
                 };
                 Storyboard.SetTarget(countScaleXAnimation, _countContainer);
@@ -1457,7 +1458,7 @@ namespace EmojiTyping.Core.Effects
                 {
                     From = 1,
                     To = 0,
-                    Duration = TimeSpan.FromSeconds(0.3),
+                    Duration = TimeSpan.FromSeconds(AnimationConstants.DISAPPEAR_DURATION),
                     EasingFunction = new BackEase { EasingMode = EasingMode.EaseIn, Amplitude = 0.3 }
                 };
                 Storyboard.SetTarget(countScaleYAnimation, _countContainer);
