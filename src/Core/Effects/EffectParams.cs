@@ -1,3 +1,5 @@
+using EmojiTyping.Core.Constants;
+
 namespace EmojiTyping.Core.Effects
 {
     /// <summary>
@@ -12,7 +14,7 @@ namespace EmojiTyping.Core.Effects
         /// Duration is in seconds. MeritWoodenFish and BouncingHop set it to 0.0 in their defaults,
         /// so any consumer that divides by it or compares against it must handle zero.
         /// </summary>
-        public double Duration { get; set; } = 1.0;
+        public double Duration { get; set; } = AnimationConstants.DEFAULT_DURATION;
         public (double Min, double Max) ScaleRange { get; set; } = (0.8, 1.5);
         public (double Min, double Max) MoveDistanceRange { get; set; } = (40, 150);
         public (double Min, double Max) RotationRange { get; set; } = (0, 360);
@@ -48,42 +50,42 @@ namespace EmojiTyping.Core.Effects
         public double TornadoHeight { get; set; } = 400; // 上升高度（像素）
         
         // 物理堆叠专用参数
-        public (float Min, float Max) PhysicsLaunchVelocity { get; set; } = (400f, 1200f); // 初始向上速度范围
+        public (float Min, float Max) PhysicsLaunchVelocity { get; set; } = (AnimationConstants.MIN_LAUNCH_VELOCITY, AnimationConstants.MAX_LAUNCH_VELOCITY); // 初始向上速度范围
         /// <summary>
         /// The restitution and friction defaults of 0.4 and 0.5 are the same for every style.
         /// GetDefault never changes them.
         /// </summary>
-        public float PhysicsRestitution { get; set; } = 0.4f; // 反弹恢复系数
-        public float PhysicsFriction { get; set; } = 0.5f; // 摩擦系数
+        public float PhysicsRestitution { get; set; } = AnimationConstants.EMOJI_RESTITUTION; // 反弹恢复系数
+        public float PhysicsFriction { get; set; } = AnimationConstants.EMOJI_FRICTION; // 摩擦系数
         /// <summary>
         /// This caps how many pile items are kept. Once the cap is passed, the oldest item is
         /// removed first.
         /// </summary>
-        public int PhysicsMaxPileCount { get; set; } = 100; // 最大堆叠数量，超过后移除最早的
+        public int PhysicsMaxPileCount { get; set; } = AnimationConstants.MAX_PILE_COUNT; // 最大堆叠数量，超过后移除最早的
         
         // 电子木鱼专用参数
-        public double MugyoSize { get; set; } = 120; // 木鱼大小（像素），调大以便更好地展示弹出动画
+        public double MugyoSize { get; set; } = AnimationConstants.MUGYO_SIZE; // 木鱼大小（像素），调大以便更好地展示弹出动画
         /// <summary>
         /// Time in seconds for a single hit. A new hit within MugyoDisappearTimeout (3.0 s by
         /// default) keeps the fish visible.
         /// </summary>
         public double MugyoHitDuration { get; set; } = 0.15; // 每次敲击时间
-        public double MugyoDisappearTimeout { get; set; } = 3.0; // 停止敲击后消失时间
+        public double MugyoDisappearTimeout { get; set; } = AnimationConstants.DISAPPEAR_TIMEOUT; // 停止敲击后消失时间
         
         // 落叶效果专用参数
-        public (double Min, double Max) WindStrength { get; set; } = (150, 400); // 水平风力范围 (单向恒定)
+        public (double Min, double Max) WindStrength { get; set; } = (AnimationConstants.WIND_BASE_STRENGTH_MIN, AnimationConstants.WIND_BASE_STRENGTH_MAX); // 水平风力范围 (单向恒定)
         /// <summary>
         /// This is a probability between 0 and 1. At 0.382, roughly 38 of 100 leaves get wind.
         /// </summary>
         public double WindProbability { get; set; } = 0.382; // 风力出现概率
         
         // 黑洞效果专用参数
-        public double BlackholeScreenTopRatio { get; set; } = 0.1; // 消失位置在屏幕高度的10%+鼠标Y位置
+        public double BlackholeScreenTopRatio { get; set; } = AnimationConstants.BLACKHOLE_SCREEN_TOP_RATIO; // 消失位置在屏幕高度的10%+鼠标Y位置
         /// <summary>
         /// The Blackhole pop distance is sampled from 60 to 140 px. This is separate from
         /// MoveDistanceRange, which is (120, 180) for Blackhole.
         /// </summary>
-        public (double Min, double Max) BlackholePopDistance { get; set; } = (60, 140); // 弹出距离范围
+        public (double Min, double Max) BlackholePopDistance { get; set; } = (AnimationConstants.BLACKHOLE_POP_MIN, AnimationConstants.BLACKHOLE_POP_MAX); // 弹出距离范围
         public double FireworkDistance { get; set; } = 100; // 烟花弹出距离
         
         /// <summary>
@@ -251,7 +253,7 @@ namespace EmojiTyping.Core.Effects
                 },
                 EmojiEffect.EffectType.PhysicsPile => new EffectParams
                 {
-                    Duration = 60.0,  // 存活60秒后自动淡出
+                    Duration = AnimationConstants.MAX_LIFETIME_SECONDS,  // 存活60秒后自动淡出
                     ScaleRange = (0.8, 1.2),
                     MoveDistanceRange = (200, 500),  // 高度范围
                     RotationRange = (-30, 30),  // 初始随机旋转
