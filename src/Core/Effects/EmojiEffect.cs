@@ -325,23 +325,23 @@ namespace EmojiTyping.Core.Effects
             Storyboard.SetTargetProperty(scaleAnimationY, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(ScaleTransform.ScaleY)"));
 
             // More organic translation
-            var translateYAnimation = new DoubleAnimation
+            var translateXAnimation = new DoubleAnimation
             {
                 To = Math.Sin(Random.NextDouble() * 2 * Math.PI) * 100,  // Random left/right offset
                 Duration = TimeSpan.FromSeconds(Duration * 0.618),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 1 }
             };
-            Storyboard.SetTarget(translateYAnimation, target);
-            Storyboard.SetTargetProperty(translateYAnimation, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[1].(TranslateTransform.X)"));
+            Storyboard.SetTarget(translateXAnimation, target);
+            Storyboard.SetTargetProperty(translateXAnimation, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[1].(TranslateTransform.X)"));
 
-            var translateXAnimation = new DoubleAnimation
+            var translateYAnimation = new DoubleAnimation
             {
                 To = AnimationConstants.SPIRAL_MOVE_DISTANCE,
                 Duration = TimeSpan.FromSeconds(Duration * 0.618),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 1 }
             };
-            Storyboard.SetTarget(translateXAnimation, target);
-            Storyboard.SetTargetProperty(translateXAnimation, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[1].(TranslateTransform.Y)"));
+            Storyboard.SetTarget(translateYAnimation, target);
+            Storyboard.SetTargetProperty(translateYAnimation, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[1].(TranslateTransform.Y)"));
 
             // Enhanced rotation effect
             var rotateAnimation = new DoubleAnimation
@@ -367,8 +367,8 @@ namespace EmojiTyping.Core.Effects
 
             storyboard.Children.Add(scaleAnimationX);
             storyboard.Children.Add(scaleAnimationY);
-            storyboard.Children.Add(translateYAnimation);
             storyboard.Children.Add(translateXAnimation);
+            storyboard.Children.Add(translateYAnimation);
             storyboard.Children.Add(rotateAnimation);
             storyboard.Children.Add(opacityAnimation);
         }
