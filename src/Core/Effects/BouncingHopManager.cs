@@ -375,16 +375,16 @@ namespace EmojiTyping.Core.Effects
             var chosen = items[index];
 
             // 非 Windows 平台 + 字符类型：查找平台图片
-            bool hasGif = false;
-            string? gifPath = null;
+            bool hasPlatformImage = false;
+            string? platformImagePath = null;
             if (chosen.Type == EmojiItemType.Text && strategy != null 
                 && !string.IsNullOrEmpty(strategy.PlatformFolderName)
                 && !EmojiPlatformMappingService.Instance.IsWindowsPlatform(strategy.PlatformFolderName)
                 && !string.IsNullOrEmpty(chosen.Text))
             {
-                gifPath = EmojiPlatformMappingService.Instance
+                platformImagePath = EmojiPlatformMappingService.Instance
                     .GetEmojiImagePathByFolder(chosen.Text, strategy.PlatformFolderName);
-                hasGif = !string.IsNullOrEmpty(gifPath);
+                hasPlatformImage = !string.IsNullOrEmpty(platformImagePath);
             }
 
             if (chosen.Type == EmojiItemType.Image && !string.IsNullOrEmpty(chosen.ImagePath))
@@ -400,11 +400,11 @@ namespace EmojiTyping.Core.Effects
                     _elementSize = minImg + (_staticRandom.NextDouble() * (maxImg - minImg));
                 }
             }
-            else if (hasGif && !string.IsNullOrEmpty(gifPath))
+            else if (hasPlatformImage && !string.IsNullOrEmpty(platformImagePath))
             {
                 // 字符有对应的平台图片时，使用图片显示
                 _isImageContent = true;
-                _currentImagePath = gifPath;
+                _currentImagePath = platformImagePath;
                 _currentEmoji = chosen.Text;
                 // lock 保证并发安全
                 lock (_randomLock)
