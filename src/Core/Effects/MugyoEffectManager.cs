@@ -730,19 +730,19 @@ namespace EmojiTyping.Core.Effects
             storyboard.Children.Add(malletShowAnimation);
 
             // 第一段旋转（0~0.15s）
-            var palmstrikeAnimation = new DoubleAnimation
+            var malletStrikeAnimation = new DoubleAnimation
             {
                 From = AnimationConstants.MALLET_START_ANGLE,
                 To = AnimationConstants.MALLET_HIT_ANGLE,
                 Duration = TimeSpan.FromSeconds(AnimationConstants.MALLET_SWING_DURATION),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
             };
-            Storyboard.SetTarget(palmstrikeAnimation, mallet);
-            Storyboard.SetTargetProperty(palmstrikeAnimation, new System.Windows.PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(RotateTransform.Angle)"));
-            storyboard.Children.Add(palmstrikeAnimation);
+            Storyboard.SetTarget(malletStrikeAnimation, mallet);
+            Storyboard.SetTargetProperty(malletStrikeAnimation, new System.Windows.PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(RotateTransform.Angle)"));
+            storyboard.Children.Add(malletStrikeAnimation);
 
             // 第二段旋转（0.15~0.21s）
-            var palmSwingAnimation = new DoubleAnimation
+            var malletFollowAnimation = new DoubleAnimation
             {
                 From = AnimationConstants.MALLET_HIT_ANGLE,
                 To = AnimationConstants.MALLET_FOLLOW_ANGLE,
@@ -750,12 +750,12 @@ namespace EmojiTyping.Core.Effects
                 BeginTime = TimeSpan.FromSeconds(AnimationConstants.MALLET_SWING_DURATION),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
-            Storyboard.SetTarget(palmSwingAnimation, mallet);
-            Storyboard.SetTargetProperty(palmSwingAnimation, new System.Windows.PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(RotateTransform.Angle)"));
-            storyboard.Children.Add(palmSwingAnimation);
+            Storyboard.SetTarget(malletFollowAnimation, mallet);
+            Storyboard.SetTargetProperty(malletFollowAnimation, new System.Windows.PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(RotateTransform.Angle)"));
+            storyboard.Children.Add(malletFollowAnimation);
 
             // 回位动画（0.21~0.41s）
-            var palmReturnAnimation = new DoubleAnimation
+            var malletReturnAnimation = new DoubleAnimation
             {
                 From = AnimationConstants.MALLET_FOLLOW_ANGLE,
                 To = AnimationConstants.MALLET_LIFT_ANGLE,
@@ -763,9 +763,9 @@ namespace EmojiTyping.Core.Effects
                 BeginTime = TimeSpan.FromSeconds(0.21),
                 EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.3 }
             };
-            Storyboard.SetTarget(palmReturnAnimation, mallet);
-            Storyboard.SetTargetProperty(palmReturnAnimation, new System.Windows.PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(RotateTransform.Angle)"));
-            storyboard.Children.Add(palmReturnAnimation);
+            Storyboard.SetTarget(malletReturnAnimation, mallet);
+            Storyboard.SetTargetProperty(malletReturnAnimation, new System.Windows.PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(RotateTransform.Angle)"));
+            storyboard.Children.Add(malletReturnAnimation);
 
             // 消失动画：0.334s 开始，持续 0.076s
             var malletDisappearAnimation = new DoubleAnimation
